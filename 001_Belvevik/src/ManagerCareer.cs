@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using LukasEditor.Core.Game;
-using LukasEditor.Core.Game.Model;
-using LukasEditor.Core.Memory;
+using ObdetixEditor.Core.Game;
+using ObdetixEditor.Core.Game.Model;
+using ObdetixEditor.Core.Memory;
 
 namespace Belvevik;
 
@@ -146,7 +146,7 @@ public static class ManagerCareer
     /// the station by at least 60 days.</summary>
     /// <param name="jobs">one (team id, station start, station end) per station.</param>
     private static Dictionary<int, List<SnapshotLeagueSeason>> LeagueSeasons(
-        LukasEditor.Core.Memory.ProcessMemory m, byte[] compHistory,
+        ObdetixEditor.Core.Memory.ProcessMemory m, byte[] compHistory,
         List<(int Team, int Start, int End)> jobs, IReadOnlyDictionary<int, int> competitions)
     {
         var result = new Dictionary<int, List<SnapshotLeagueSeason>>();

@@ -1,7 +1,7 @@
 using System.IO;
-using LukasEditor.Core.Game;
-using LukasEditor.Core.Game.Model;
-using LukasEditor.Core.Memory;
+using ObdetixEditor.Core.Game;
+using ObdetixEditor.Core.Game.Model;
+using ObdetixEditor.Core.Memory;
 
 namespace Belvevik;
 
@@ -12,7 +12,7 @@ public static class PlayerSeasons
     const int RecordSize = 152, Header = 8;
 
     /// <summary>Offset des Listenindex im Spielereintrag.</summary>
-    const int ListOffset = 884;
+    internal const int ListOffset = 884;
 
     /// <summary>FMs Statistik-Datei — jeder Aufruf liest sie frisch.</summary>
     public static string HistoryFile => Path.Combine(Environment.GetFolderPath(

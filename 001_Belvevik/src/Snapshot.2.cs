@@ -1,9 +1,9 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LukasEditor.Core.Game;
-using LukasEditor.Core.Game.Model;
-using LukasEditor.Core.Memory;
+using ObdetixEditor.Core.Game;
+using ObdetixEditor.Core.Game.Model;
+using ObdetixEditor.Core.Memory;
 
 namespace Belvevik;
 
@@ -17,6 +17,175 @@ public static class Snapshot
     private const string FixtureResultClass = "sicomps::FIXTURE_RESULT";
     private const string StadiumClass = "db::STADIUM";
     public const int HeadCoach = 16;
+
+    // The game's objects Take reads besides those of the helpers below: each has its vtable at 0,
+    // its index at 8 and its unique id at 12; names are string pointers.
+    private const string NationClass = "db::NATION", CurrencyClass = "db::CURRENCY", CompetitionClass = "db::COMPETITION",
+        ClubClass = "db::CLUB", PlayerClass = "db::PLAYER", RoundClass = "sicomps::ROUND", VersionSingleton = "VERSION";
+    private const int Index = 8, Id = 12, Name = 16, ShortName = 24, NationOf = 32;
+    /// <summary>Nation: code at 24. Currency: name 16, code 24, symbol 32, rate per pound (double) 40.
+    /// Competition: reputation 40, current table from 48 to 56 (40-byte rows: team pointer, then played,
+    /// won, drawn, lost, goals for, goals against and points from 8). Team: label at 24.</summary>
+    private const int Code = 24, Symbol = 32, PerPound = 40, Reputation = 40, TableBegin = 48, TableEnd = 56, TableRow = 40, TeamLabel = 24;
+    /// <summary>Club: league 40, team pointers from 48 to 56, stadium 64, captain 72, vice captain 80,
+    /// balance, transfer budget and wage budget (longs) 88, 96, 104.</summary>
+    private const int League = 40, TeamsBegin = 48, TeamsEnd = 56, ClubStadium = 64, Captain = 72, ViceCaptain = 80, Balance = 88;
+    /// <summary>Player: first and last name ids 16 and 20, birth date 24, current and potential ability
+    /// 28 and 32, wage 36, contract end 40, squad number 44, height 48, asking price 52, joined 56,
+    /// nation 64, team 72, one byte per attribute from 80.</summary>
+    private const int FirstName = 16, LastName = 20, Born = 24, Ability = 28, Potential = 32, Wage = 36, ContractEnd = 40,
+        SquadNumber = 44, Height = 48, AskingPrice = 52, Joined = 56, PlayerNation = 64, PlayerTeam = 72, Attributes = 80;
+    /// <summary>Staff: job 16, job name 24, team 32; the person part at 0x100 with its birth date at 24 and
+    /// nation at 32.</summary>
+    private const int Job = 16, JobName = 24, StaffTeam = 32, PersonPart = 0x100;
+    /// <summary>Cup round: competition at 24, name holder at 40 whose string stands at 24.</summary>
+    private const int RoundCompetition = 24, RoundName = 40;
+
+    private static readonly string[] Codes = "Cor Cro Dri Fin Fir Fre Hea Lon LTh Mar Pas Pen Tck Tec Agg Ant Bra Cmp Cnt Dec Det Fla Ldr OtB Pos Tea Vis Wor Acc Agi Bal Jum Nat Pac Sta Str".Split(' ');
+    private static readonly string[] Names = ("Ecken,Flanken,Dribbling,Abschluss,Ballannahme,Freistöße,Kopfball,Weitschüsse,Einwürfe,Manndeckung,Passen,Elfmeter,Tackling,Technik,"
+        + "Aggressivität,Antizipation,Mut,Nervenstärke,Konzentration,Entscheidungen,Entschlossenheit,Flair,Führungsqualitäten,Ohne Ball,Stellungsspiel,Teamwork,Übersicht,Einsatzfreude,"
+        + "Antritt,Beweglichkeit,Balance,Sprungkraft,Grundfitness,Schnelligkeit,Ausdauer,Kraft").Split(',');
+    private static readonly string[] Groups = [.. Enumerable.Repeat("Technik", 14), .. Enumerable.Repeat("Mental", 14), .. Enumerable.Repeat("Körperlich", 8)];
+
+    /// <summary>Reads the loaded save from the game into one snapshot.</summary>
+    public static JourneySnapshot Take(FmGame game, IProgress<string>? progress)
+    {
+        var m = game.Memory;
+        var today = Promises.Today(game) is { IsValid: true } t ? t
+            : throw new InvalidOperationException("Das Spieldatum ist nicht lesbar – ist ein Spielstand geladen?");
+        string gameDate = Date(today)!;
+        string? saveName = SaveName.Read(game);
+        var names = new NameTable(game);
+        List<ulong> All(string cls) => game.FindInstances(game.Rtti.Get(cls)).Distinct().ToList();
+        int At(ulong obj, int offset) => m.TryRead(obj + (ulong)offset, out int v) ? v : 0;
+        ulong Ptr(ulong obj, int offset) => m.TryRead(obj + (ulong)offset, out ulong v) ? v : 0;
+        string Text(ulong obj, int offset) => SiString.ReadField(m, obj, offset);
+        int? IdOf(ulong obj) => obj != 0 ? At(obj, Id) : null;
+
+        progress?.Report("Nationen, Wettbewerbe und Vereine …");
+        var nationAt = All(NationClass).ToDictionary(a => a, a => At(a, Id));
+        var compAt = All(CompetitionClass).ToDictionary(a => a, a => At(a, Id));
+        var comps = compAt.Keys.Select(a => new SnapshotCompetition(At(a, Id), At(a, Index), Text(a, Name), Text(a, ShortName),
+            Lookup(nationAt, Ptr(a, NationOf)), At(a, Reputation))).ToList();
+        var compByIndex = comps.DistinctBy(c => c.Index).ToDictionary(c => c.Index, c => c.Id);
+        var clubOfTeam = new Dictionary<ulong, int>();
+        var clubAt = new Dictionary<int, ulong>();
+        var clubs = new List<SnapshotClub>();
+        foreach (var a in All(ClubClass))
+        {
+            var teams = new List<SnapshotTeam>();
+            for (ulong p = Ptr(a, TeamsBegin), end = Ptr(a, TeamsEnd); p != 0 && p < end; p += 8)
+            {
+                ulong team = Ptr(p, 0);
+                clubOfTeam[team] = At(a, Id);
+                teams.Add(new SnapshotTeam(At(team, Id), At(team, Index), Text(team, TeamLabel)));
+            }
+            clubAt.TryAdd(At(a, Id), a);
+            clubs.Add(new SnapshotClub(At(a, Id), At(a, Index), Text(a, Name), Text(a, ShortName),
+                Lookup(nationAt, Ptr(a, NationOf)), Lookup(compAt, Ptr(a, League)), teams));
+        }
+
+        progress?.Report("Spieler …");
+        var players = new List<SnapshotPlayer>();
+        var playerObjects = new Dictionary<int, ulong>();
+        var playerLists = new Dictionary<int, int>();
+        foreach (var a in All(PlayerClass))
+        {
+            var profile = new Player(game, a);
+            var attributes = new byte[Codes.Length];
+            ulong team = Ptr(a, PlayerTeam);
+            players.Add(new SnapshotPlayer(At(a, Id), At(a, Index), $"{names.Get(At(a, FirstName))} {names.Get(At(a, LastName))}".Trim(),
+                Date(new SiDate(At(a, Born))) ?? "", Lookup(nationAt, Ptr(a, PlayerNation)), Lookup(clubOfTeam, team),
+                At(a, Ability), At(a, Potential), At(a, Wage), Date(new SiDate(At(a, ContractEnd))) ?? "", At(a, SquadNumber), At(a, Height),
+                string.Join(",", m.TryRead(a + Attributes, attributes) ? attributes : []),
+                AskingPrice: At(a, AskingPrice), Caps: Profile(profile, "InternationalApps"), InternationalGoals: Profile(profile, "InternationalGoals"),
+                Joined: Date(new SiDate(At(a, Joined))), Team: IdOf(team)));
+            playerObjects[At(a, Id)] = a;
+            if (m.TryRead(a + PlayerSeasons.ListOffset, out int list) && list >= 0) playerLists[list] = At(a, Id);
+        }
+
+        progress?.Report("Trainer und Mitarbeiter …");
+        var staff = new List<SnapshotStaff>();
+        var personIndex = new Dictionary<int, int>();
+        foreach (var a in All(Staff.StaffClass))
+        {
+            Staff s;
+            try { s = Staff.Read(game, a, names); }
+            catch (Exception x) when (x is InvalidOperationException or ArgumentException) { continue; }
+            ulong team = Ptr(a, StaffTeam), person = a + PersonPart;
+            staff.Add(new SnapshotStaff(s.UniqueId, s.DisplayName, At(a, Job), Text(a, JobName), Lookup(clubOfTeam, team), IdOf(team),
+                Lookup(nationAt, Ptr(person, NationOf)), Date(new SiDate(At(person, Born))) ?? ""));
+            personIndex[s.UniqueId] = At(person, Index);
+        }
+
+        progress?.Report("Deine Karriere …");
+        ulong human = Promises.HumanPerson(game);
+        var me = staff.FirstOrDefault(s => human != 0 && s.Id == At(human, Id));
+        SnapshotManager? manager = human == 0 ? null : new SnapshotManager(At(human, Id), me?.Name ?? "", me?.Club, me?.Nation);
+        SnapshotCareer? career = human == 0 ? null : ManagerCareer.Read(game, human, clubOfTeam, compByIndex);
+        SnapshotClubInfo? clubInfo = null;
+        if (manager?.Club is { } own && clubAt.TryGetValue(own, out var club))
+            clubInfo = new SnapshotClubInfo(own, IdOf(Ptr(club, ClubStadium)),
+                [.. new[] { "Kontostand", "Transferbudget", "Gehaltsbudget" }.Select((name, i) => new SnapshotClubValue("Finanzen", name, m.TryRead(club + (ulong)(Balance + 8 * i), out long v) ? v : 0, "£"))],
+                IdOf(Ptr(club, Captain)), IdOf(Ptr(club, ViceCaptain)));
+
+        progress?.Report("Tabellen und Spiele …");
+        var tables = new List<SnapshotTable>();
+        foreach (var (a, id) in compAt)
+        {
+            var rows = new List<SnapshotTableRow>();
+            for (ulong r = Ptr(a, TableBegin), end = Ptr(a, TableEnd); r != 0 && r + TableRow <= end; r += TableRow)
+            {
+                int? rowClub = Lookup(clubOfTeam, Ptr(r, 0));
+                rows.Add(new SnapshotTableRow(rows.Count + 1, rowClub, clubs.FirstOrDefault(c => c.Id == rowClub)?.Name ?? "",
+                    At(r, 8), At(r, 12), At(r, 16), At(r, 20), At(r, 24), At(r, 28), At(r, 32)));
+            }
+            if (rows.Count > 0) tables.Add(new SnapshotTable(id, rows));
+        }
+        var rounds = All(RoundClass).Select(a => new SnapshotCupRound(At(a, Id), Lookup(compAt, Ptr(a, RoundCompetition)),
+            SiString.TryRead(m, Ptr(Ptr(a, RoundName), 24), 63) ?? "")).DistinctBy(r => r.Id).ToList();
+        var results = ShareTies(ReadResults(game, All(ScorelineClass), All(FixtureResultClass), compAt)
+            .Select(r => r.Result with { HomeClub = Lookup(clubOfTeam, r.HomeTeamAddress), AwayClub = Lookup(clubOfTeam, r.AwayTeamAddress) }).ToList());
+        if (saveName is not null && career is not null)
+        {
+            // The archive adds the matches memory no longer holds, and the goals to those it does.
+            try
+            {
+                var held = new Dictionary<(string, int, int), int>();
+                for (int i = 0; i < results.Count; i++) held.TryAdd((results[i].Date, results[i].HomeTeam, results[i].AwayTeam), i);
+                foreach (var r in FixtureArchive.Read(MatchArchive.SaveFileOf(saveName), FixtureArchive.TeamsByIndex(clubs), career, gameDate,
+                             c => clubs.FirstOrDefault(x => x.Id == c)?.League, rounds.ToDictionary(r => r.Id, r => (r.Competition, r.Name))))
+                    if (held.TryGetValue((r.Date, r.HomeTeam, r.AwayTeam), out var i)) results[i] = results[i] with { Goals = results[i].Goals ?? r.Goals };
+                    else results.Add(r);
+            }
+            catch (Exception x) when (x is IOException or InvalidDataException or UnauthorizedAccessException or ZstdSharp.ZstdException) { }
+        }
+        var stadiums = ReadStadiums(game, All(StadiumClass), results.Select(r => r.Stadium).Append(clubInfo?.Stadium).OfType<int>().ToHashSet(), nationAt);
+
+        progress?.Report("Titel, Ligatabellen und Trainer der Vereine …");
+        var (managerLists, count) = LeagueHistory.FindLists(m, "tc_manager_history_ls");
+        var listOfRecord = new Dictionary<int, int>();
+        var managerHistory = LeagueHistory.ReadAll(m, managerLists, count);
+        for (int i = 0; i < managerHistory.Length; i++)
+            foreach (var offset in managerHistory[i]) listOfRecord.TryAdd(8 + (int)offset, i);
+        // The manager history keeps one list per club, at the club's index.
+        var listClubs = clubs.Where(c => c.Index >= 0 && c.Index < count).DistinctBy(c => c.Index).ToDictionary(c => c.Index, c => c.Id);
+
+        return new JourneySnapshot
+        {
+            Taken = DateTime.Now, GameDate = gameDate, SaveName = saveName,
+            GameVersion = SiString.TryRead(m, game.Singleton(VersionSingleton), 64) ?? "",
+            Nations = nationAt.Keys.Select(a => new SnapshotNation(At(a, Id), Text(a, Name), Text(a, Code))).ToList(),
+            Currencies = All(CurrencyClass).Select(a => new SnapshotCurrency(Text(a, Name), Text(a, Code), Text(a, Symbol),
+                m.TryRead(a + PerPound, out double rate) ? rate : 0)).ToList(),
+            Competitions = comps, Clubs = clubs, Players = players, PlayerObjects = playerObjects, PlayerLists = playerLists,
+            Staff = ManagerJobs(staff, personIndex, compByIndex, listOfRecord),
+            Manager = manager, Career = career, ClubInfo = clubInfo, Tables = tables, CupRounds = rounds, Results = results, Stadiums = stadiums,
+            Trophies = ReadTrophies(clubs, comps), LeagueTables = ReadLeagueTables(game, clubs, comps, career),
+            ManagerListClubs = listClubs, ClubCoaches = ClubCoaches(game, names, listClubs, listOfRecord, game.Rtti.Get(Staff.PersonClass)),
+            AttributeCodes = [.. Codes], AttributeNames = [.. Names], AttributeGroups = [.. Groups],
+        };
+    }
 
     private static readonly JsonSerializerOptions Json = new()
     {
@@ -384,7 +553,7 @@ public static class Snapshot
             int? country = holder != 0 && m.TryRead<ulong>(holder + 32, out var natAddr) ? Lookup(nationId, natAddr) : null;
 
             result.Add(new SnapshotStadium(
-                Id: length, Name: name ?? "", City: city, Country: country,
+                Id: length, Name: name ?? "", City: city, Nation: country,
                 Latitude: Math.Round(BitConverter.ToSingle(b, 112), 5),
                 Longitude: Math.Round(BitConverter.ToSingle(b, 116), 5),
                 Capacity: BitConverter.ToInt32(b, 124)));
@@ -466,9 +635,9 @@ public static class Snapshot
                 b[63] != 255 ? b[63] : null,
                 fixture.Competition,
                 fixture.Season != 0 ? fixture.Season : null,
-                fixture.Season != 0 ? fixture.Round : null,
                 fixture.Matchday,
                 fixture.Stadium != 0 ? fixture.Stadium : null,
+                null,
                 fixture.RoundName,
                 null)));
         }

@@ -1,9 +1,3 @@
-using LukasEditor.Core.Entities;
-using LukasEditor.Core.Enums;
-using LukasEditor.Core.Services;
-using LukasEditor.Core.Services.Repositories;
-using LukasEditor.Core.Space;
-
 namespace Belvevik;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using LukasEditor.Core;
+using ObdetixEditor.Core;
 
 namespace Belvevik;
 

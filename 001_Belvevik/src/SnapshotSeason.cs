@@ -1,4 +1,4 @@
-using LukasEditor.Core.Game;
+using ObdetixEditor.Core.Game;
 
 namespace Belvevik;
 
