@@ -341,6 +341,49 @@ public static class Book
         writer.Write('}');
     }
 
+    /// <summary>Reads a career file - the counterpart of <see cref="WriteCareerFile"/>: every snapshot goes
+    /// into the career store, its pictures beside them. Returns the career folder written to last.</summary>
+    public static string ImportCareerFile(string path)
+    {
+        JsonObject? career;
+        try
+        {
+            using GZipStream input = new(File.OpenRead(path), CompressionMode.Decompress);
+            career = JsonNode.Parse(input) as JsonObject;
+        }
+        catch (Exception ex) when (ex is InvalidDataException or JsonException)
+        {
+            career = null;
+        }
+
+        if (career?["format"]?.GetValue<string>() != "obdetix-belvevik" || career["snapshots"] is not JsonArray snapshots || snapshots.Count == 0)
+        {
+            throw new InvalidDataException("Das ist keine Belvevik-Karriere-Datei.");
+        }
+
+        JsonSerializerOptions options = new(JsonSerializerDefaults.Web);
+        HashSet<string> folders = [];
+        string? last = null;
+        foreach (JsonNode? node in snapshots)
+        {
+            JourneySnapshot snapshot = node.Deserialize<JourneySnapshot>(options) is { Manager: { } manager } s
+                ? s : throw new InvalidDataException("Ein Schnappschuss der Datei hat keinen Trainer.");
+            last = JourneyStore.FolderFor(manager.Id, snapshot.SaveName, snapshot.GameDate);
+            Snapshot.Save(snapshot, Path.Combine(last, snapshot.GameDate + ".json.gz"));
+            folders.Add(last);
+        }
+
+        if (career["fmImages"] is JsonObject images && images.Count > 0)
+        {
+            foreach (string folder in folders)
+            {
+                File.WriteAllText(Path.Combine(folder, ImportedPictures), images.ToJsonString());
+            }
+        }
+
+        return last!;
+    }
+
     /// <summary>Opens the book in the browser.</summary>
     public static void Open(string path) => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 }
