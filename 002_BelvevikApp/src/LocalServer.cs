@@ -74,6 +74,40 @@ public sealed partial class LocalServer : IDisposable
         }
     }
 
+    /// <summary>
+    /// GET / gives the book, GET of another path the file of that name in the folder; PUT
+    /// /personal.json stores the diary the view sends. Anything else is 404.
+    /// </summary>
+    private void Handle(HttpListenerContext ctx)
+    {
+        var res = ctx.Response;
+        try
+        {
+            var name = Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath).TrimStart('/');
+            var folder = Path.GetFullPath(Folder);
+            var path = Path.GetFullPath(Path.Combine(folder, name.Length == 0 ? "Belvevik.html" : name));
+            if (ctx.Request.HttpMethod == "PUT" && name == "personal.json")
+            {
+                using var body = new MemoryStream();
+                ctx.Request.InputStream.CopyTo(body);
+                File.WriteAllBytes(PersonalFile(Folder), body.ToArray());
+                res.StatusCode = 204;
+            }
+            else if (ctx.Request.HttpMethod == "GET" && path.StartsWith(folder + Path.DirectorySeparatorChar) && File.Exists(path))
+                Send(res, File.ReadAllBytes(path), Path.GetExtension(path).ToLowerInvariant() switch
+                {
+                    ".html" => "text/html; charset=utf-8", ".json" => "application/json", ".png" => "image/png",
+                    ".jpg" or ".jpeg" => "image/jpeg", ".txt" => "text/plain; charset=utf-8", _ => "application/octet-stream",
+                });
+            else
+                res.StatusCode = 404;
+        }
+        finally
+        {
+            res.Close();
+        }
+    }
+
     private static void Send(HttpListenerResponse res, byte[] data, string type)
     {
         res.ContentType = type;

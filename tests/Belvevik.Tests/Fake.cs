@@ -123,6 +123,7 @@ static class Files
     {
         if (Directory.Exists(Home)) Directory.Delete(Home, true);
         Directory.CreateDirectory(History);
+        Directory.CreateDirectory(Path.Combine(Home, "config"));
         JourneyStore.RootOverride = Path.Combine(Home, "careers");
         MatchArchive.SavesFolder = Path.Combine(Home, "games");
         Graphics.RootOverride = Path.Combine(Home, "graphics");
