@@ -154,7 +154,7 @@ public static class Snapshot
                 var held = new Dictionary<(string, int, int), int>();
                 for (int i = 0; i < results.Count; i++) held.TryAdd((results[i].Date, results[i].HomeTeam, results[i].AwayTeam), i);
                 foreach (var r in FixtureArchive.Read(MatchArchive.SaveFileOf(saveName), FixtureArchive.TeamsByIndex(clubs), career, gameDate,
-                             c => clubs.FirstOrDefault(x => x.Id == c)?.League, rounds.ToDictionary(r => r.Id, r => (r.Competition, r.Name))))
+                             c => clubs.FirstOrDefault(x => x.Id == c)?.League, rounds.ToDictionary(x => x.Id, x => (x.Competition, x.Name))))
                     if (held.TryGetValue((r.Date, r.HomeTeam, r.AwayTeam), out var i)) results[i] = results[i] with { Goals = results[i].Goals ?? r.Goals };
                     else results.Add(r);
             }
