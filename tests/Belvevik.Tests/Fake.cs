@@ -137,7 +137,7 @@ static class Files
     }
 
     /// <summary>A history file's bytes: an 8-byte header, then the records.</summary>
-    public static byte[] Write2(params Bin[] records) => [.. new byte[8], .. records.SelectMany(r => r.Bytes)];
+    public static byte[] Contents(params Bin[] records) => [.. new byte[8], .. records.SelectMany(r => r.Bytes)];
 
     /// <summary>A save: each part a zstd frame, the directory compressed behind the trailer at the end.</summary>
     public static string Save(string name, params (string Prefix, string Id, byte[] Plain)[] parts)

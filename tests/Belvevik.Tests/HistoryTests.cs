@@ -115,7 +115,7 @@ public class HistoryTests
         var (lists, count) = LeagueHistory.FindLists(g.Game.Memory, "tc_league_history_ls");
         var all = LeagueHistory.ReadAll(g.Game.Memory, lists, count);
         Bin Row(int year, int place, int points) => new Bin(24).H(0, year).H(2, 3).H(4, place).H(6, 12).H(20, points);
-        var file = Files.Write2(Row(2023, 4, 40), Row(2023, 1, 60), Row(2024, 2, 55));
+        var file = Files.Contents(Row(2023, 4, 40), Row(2023, 1, 60), Row(2024, 2, 55));
 
         Assert.Equal(0, LeagueHistory.FindClubList(all, file, [(2023, 3, 4), (2024, 2, 2)]));
         Assert.Equal(1, LeagueHistory.FindClubList(all, file, [(2023, 3, 1)]));
