@@ -75,21 +75,23 @@ public static class LeagueHistory
         List<SnapshotClub> clubs, List<SnapshotCompetition> competitions)
     {
         var known = competitions.Select(c => c.Index).ToHashSet();
+        var finishes = new Dictionary<int, List<(int Season, int Competition, int Position)>>();
+        for (int o = Header; o + 55 <= compHistoryFile.Length; o += 55)
+        {
+            int comp = BitConverter.ToInt32(compHistoryFile, o);
+            if (!known.Contains(comp)) continue;
+            for (int place = 0; place < 3; place++)
+            {
+                int team = BitConverter.ToInt32(compHistoryFile, o + 8 + place * 4);
+                (finishes.TryGetValue(team, out var list) ? list : finishes[team] = []).Add((BitConverter.ToUInt16(compHistoryFile, o + 4), comp, place + 1));
+            }
+        }
+
         var result = new Dictionary<long, int>();
         foreach (var club in clubs)
             foreach (var team in club.Teams)
-            {
-                var finishes = new List<(int, int, int)>();
-                for (int o = Header; o + 55 <= compHistoryFile.Length; o += 55)
-                {
-                    int comp = BitConverter.ToInt32(compHistoryFile, o);
-                    for (int place = 0; place < 3; place++)
-                        if (known.Contains(comp) && BitConverter.ToInt32(compHistoryFile, o + 8 + place * 4) == team.Index)
-                            finishes.Add((BitConverter.ToUInt16(compHistoryFile, o + 4), comp, place + 1));
-                }
-                if (finishes.Count > 0 && FindClubList(history, leagueFile, finishes) is >= 0 and var list)
+                if (finishes.TryGetValue(team.Index, out var own) && FindClubList(history, leagueFile, own) is >= 0 and var list)
                     result.TryAdd(list, club.Id);
-            }
         return result;
     }
 
