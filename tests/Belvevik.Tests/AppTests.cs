@@ -12,6 +12,14 @@ public class AppTests
     public AppTests() => Files.Reset();
 
     [Fact]
+    public void The_start_finds_the_main_window_at_the_root_where_App_xaml_StartupUri_points()
+    {
+        // App.xaml: StartupUri="MainWindow.xaml", which WPF resolves against the application's root.
+        using var resources = new System.Resources.ResourceReader(typeof(Updates).Assembly.GetManifestResourceStream("BelvevikApp.g.resources")!);
+        Assert.Contains("mainwindow.baml", resources.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key));
+    }
+
+    [Fact]
     public async Task License_refuses_every_key_not_signed_for_the_program_and_stores_nothing()
     {
         Assert.Equal(new License.State(false, Loc.T("Kein Schlüssel eingetragen.")), License.Check());
