@@ -65,4 +65,16 @@ public static class Updates
             return null;
         }
     }
+
+    /// <summary>Installerer utgaven i mappen: null når den er installert, ellers grunnen, som tekst.</summary>
+    public static async Task<string?> InstallAsync(UpdateInfo update, string folder)
+        => await ObdetixEditor.Core.Licensing.Updates.InstallAsync(update.Package, folder) switch
+        {
+            null => null,
+            "signature" => Loc.T("Das Update ist nicht richtig signiert – bitte von der Website herunterladen."),
+            "download" => Loc.T("Das Update ließ sich nicht herunterladen – bitte später noch einmal versuchen."),
+            "corrupt" => Loc.T("Der Download ist beschädigt – bitte noch einmal versuchen."),
+            // "access"
+            _ => Loc.T("Keine Schreibrechte im Programmordner – bitte die neue Version von der Website herunterladen."),
+        };
 }

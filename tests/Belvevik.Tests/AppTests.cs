@@ -1,4 +1,5 @@
 using System.Buffers.Text;
+using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -80,6 +81,60 @@ public class AppTests
         finally
         {
             ObdetixEditor.Core.Licensing.Activation.Url = before;
+        }
+    }
+
+    /// <summary>The private half of the update key that the licensing stand-in holds; only this test signs with it.</summary>
+    const string UpdateSigningKey = "MIGHAgEAMBMGByqGSM49AgEGCCqGSM49AwEHBG0wawIBAQQgTKpDWEHed6uThgUHeo91doR3v9G0zSLvhmMxLX5fGQyhRANCAARu5tanvaS0OAgHqVMzgIb7UtR/DiuSZD+WMe9/6aL+2YVpKCs5wUIVuPRsE384mbOGrG8PQLGI8t8b0di+fI5T";
+
+    [Fact]
+    public async Task Updates_installs_a_signed_package_in_place_and_refuses_a_damaged_unsigned_or_missing_one()
+    {
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+            using (var writer = new StreamWriter(archive.CreateEntry("BelvevikApp.dll").Open())) writer.Write("neu");
+        var package = zip.ToArray();
+        using var key = ECDsa.Create();
+        key.ImportPkcs8PrivateKey(Convert.FromBase64String(UpdateSigningKey), out _);
+        var sha256 = Convert.ToHexStringLower(SHA256.HashData(package));
+        var signature = Convert.ToBase64String(key.SignData(package, HashAlgorithmName.SHA256));
+        using var server = Listen(ctx => ctx.Request.Url!.AbsolutePath switch
+        {
+            "/downloads/LanveNex.json" => Encoding.UTF8.GetBytes($$"""{"version":"99.0","package":"/files/update.zip","sha256":"{{sha256}}","signature":"{{signature}}"}"""),
+            "/files/update.zip" => package,
+            _ => Respond404(ctx),
+        }, out var url);
+        var folder = Path.Combine(Files.Home, "program");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "BelvevikApp.dll"), "alt");
+        File.WriteAllText(Path.Combine(folder, "BelvevikApp.dll.old"), "älter");
+        var before = ObdetixEditor.Core.Licensing.Activation.Url;
+        ObdetixEditor.Core.Licensing.Activation.Url = url;
+        try
+        {
+            var update = (await Updates.NewerAsync())!;
+            Assert.Null(await Updates.InstallAsync(update, folder));
+            Assert.Equal(("neu", "alt"), Contents());
+
+            using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var wrongKey = Convert.ToBase64String(other.SignData(package, HashAlgorithmName.SHA256));
+            Assert.Equal(Loc.T("Der Download ist beschädigt – bitte noch einmal versuchen."), await Updates.InstallAsync(update with { Package = update.Package with { Sha256 = new string('0', 64) } }, folder));
+            Assert.Equal(Loc.T("Das Update ist nicht richtig signiert – bitte von der Website herunterladen."), await Updates.InstallAsync(update with { Package = update.Package with { Signature = wrongKey } }, folder));
+            Assert.Equal(Loc.T("Das Update ließ sich nicht herunterladen – bitte später noch einmal versuchen."), await Updates.InstallAsync(update with { Package = update.Package with { Url = "/files/fehlt.zip" } }, folder));
+            Assert.Equal(("neu", "alt"), Contents());
+        }
+        finally
+        {
+            ObdetixEditor.Core.Licensing.Activation.Url = before;
+        }
+
+        (string, string) Contents() =>
+            (File.ReadAllText(Path.Combine(folder, "BelvevikApp.dll")), File.ReadAllText(Path.Combine(folder, "BelvevikApp.dll.old")));
+
+        static byte[] Respond404(HttpListenerContext ctx)
+        {
+            ctx.Response.StatusCode = 404;
+            return [];
         }
     }
 
