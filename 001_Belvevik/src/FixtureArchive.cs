@@ -119,7 +119,7 @@ public static class FixtureArchive
         {
             // The group's key Round is the competition id. The history rounds of that competition,
             // in id order, are matched to the group's stage keys in order.
-            var names = teamHits[g.Key.Team].Where(r => InSeason(r, g.First().F) && compOf(r.Round) == g.Key.Round)
+            var names = teamHits.GetValueOrDefault(g.Key.Team, []).Where(r => InSeason(r, g.First().F) && compOf(r.Round) == g.Key.Round)
                 .Select(r => r.Round).Distinct().Order().ToList();
             var keys = g.Select(x => StageKey(x.F)).Distinct().Order().ToList();
             Trace?.Invoke($"group {g.Key}: names {string.Join(",", names)} keys {string.Join(",", keys)} dates {string.Join(",", g.Select(x => x.F.Date))}");
@@ -202,12 +202,12 @@ public static class FixtureArchive
             catch (ZstdException) { n = 0; }
             filled += n;
             var eof = n == 0;
-            // Outside the last chunk, records are started no later than 128 bytes before the
-            // filled end, so one that straddles the chunk boundary is read whole on the next pass.
-            // At the end everything is scanned. Min guards against the returned offset running
-            // past the filled bytes after a skip.
+            // Outside the last chunk, records are started no later than 1309 bytes (a score record
+            // with its longest goal list) before the filled end, so one that straddles the chunk
+            // boundary is read whole on the next pass. At the end everything is scanned. Min
+            // guards against the returned offset running past the filled bytes after a skip.
             var consumed = Math.Min(filled, Scan(buf.AsSpan(0, filled), state, all,
-                eof ? filled : Math.Max(0, filled - 128)));
+                eof ? filled : Math.Max(0, filled - 1309)));
             if (eof) break;
             // The unconsumed tail moves to the front of the buffer so the next Read appends after
             // it. State is kept, so a score record read in one chunk still pairs with a fixture in
@@ -219,7 +219,7 @@ public static class FixtureArchive
     }
 
     /// <summary>Scans for score records and the fixture records that follow them, starting no
-    /// record at or past the limit; returns the offset to resume from. Streaming holds 128 bytes
+    /// record at or past the limit; returns the offset to resume from. Streaming holds 1309 bytes
     /// back for a record the next chunk may finish.</summary>
     static int Scan(ReadOnlySpan<byte> b, State s, List<Fixture> list, int limit = int.MaxValue)
     {

@@ -47,9 +47,8 @@ public static partial class Graphics
             catch (IOException) { continue; }
             foreach (Match m in Mapping().Matches(xml))
             {
-                // The regex only admits section/type pairs listed in Kinds; any other pairing,
-                // such as person/logo, would throw KeyNotFoundException here.
-                var kind = Kinds[m.Groups[2].Value + "/" + m.Groups[4].Value];
+                // Section/type pairs not listed in Kinds, such as person/logo, are skipped.
+                if (!Kinds.TryGetValue(m.Groups[2].Value + "/" + m.Groups[4].Value, out var kind)) continue;
                 var key = kind + "/" + m.Groups[3].Value;
                 // Skipping keys already found keeps the first config in Configs order as the
                 // winner.

@@ -191,7 +191,8 @@ public sealed class JourneyStore(string folder)
         // Every file that lays claim to a *later* moment of the same timeline lies about that life; one of a different
         // save game is not ours at all and is never touched — the date says nothing about which timeline it is on.
         foreach (string later in store.Files()
-            .Where(f => string.CompareOrdinal(Path.GetFileName(f), Path.GetFileName(file)) > 0).ToList())
+            .Where(f => string.CompareOrdinal(Path.GetFileName(f), Path.GetFileName(file)) > 0
+                && (pruned.SaveName is null || Snapshot.Load(f).SaveName is not { } other || other == pruned.SaveName)).ToList())
         {
             string dump = Path.Combine(store.Folder, "verworfen");
             Directory.CreateDirectory(dump);

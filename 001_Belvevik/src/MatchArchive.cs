@@ -63,12 +63,13 @@ public static class MatchArchive
 
     private static IEnumerable<(int Start, int Length)> Entries(byte[] d)
     {
-        // The marker is a four-byte little-endian length of 5 followed by the five-byte name.
+        // The marker is a four-byte little-endian length of 5 followed by the five-byte name, of
+        // which the first four are searched for.
         byte[] name = "\u0005\0\0\0pks_"u8.ToArray();
         for (int at = 0; (at = IndexOf(d, name, at)) >= 0; )
         {
             // Six bytes of packet details follow the name before the four-byte entry count.
-            int p = at + name.Length + 6;                  // the packet's own details, then the count
+            int p = at + 4 + 5 + 6;                        // the packet's own details, then the count
             int count = BitConverter.ToInt32(d, p);
             p += 4;
             // Each table row is 12 bytes (unknown, offset, length), and entry data starts 13 bytes

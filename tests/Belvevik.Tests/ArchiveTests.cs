@@ -51,7 +51,7 @@ public class ArchiveTests
     public void MatchArchive_gives_each_record_the_result_of_its_teams_and_matchday()
     {
         var frame = new ZstdSharp.Compressor().Wrap(LineupRecord(100, 200, 2024, 8, (1001, 0, "Kari Hansen"), (1002, 1, "Ola Berg"))).ToArray();
-        var packet = new Bin(43).Put(0, [5, 0, 0, 0, .. "pks_"u8]).I(14, 1).I(26, frame.Length).Bytes;
+        var packet = new Bin(44).Put(0, [5, 0, 0, 0, .. "pks_s"u8]).I(15, 1).I(27, frame.Length).Bytes;
         var path = Files.Save("Karriere", ("", MatchArchive.Part, [.. packet, .. frame]));
         SnapshotResult Result(string date, int matchday) => new(date, 100, 200, 100, 200, 1, 0, null, null, 5, 2024, matchday, null, null);
 
@@ -83,23 +83,34 @@ public class ArchiveTests
     public void FixtureArchive_places_cup_ties_by_the_cup_history_and_needs_three_teams_for_a_league()
     {
         var cupDay = new DateTime(2024, 10, 30);
+        // The tie lies in a frame behind random bytes, so its score starts about 700 bytes before the
+        // end of the first chunk read, and 76 skipped rows carry its goal list past that end.
+        var filler = new byte[130_363];
+        new Random(7).NextBytes(filler);
         var path = Files.Save("Karriere", ("rgman", FixtureArchive.Part, [
             .. Files.Score(2, 0), .. Files.Fixture(20, 22, new DateTime(2024, 8, 10), 2024, 1),
             .. Files.Score(1, 1), .. Files.Fixture(22, 20, new DateTime(2024, 9, 14), 2024, 2),
-            .. Files.Score(3, 1, (501, true, 12, 0), (501, true, 30, 0), (601, true, 44, 0), (502, false, 80, 0)),
-            .. Files.Fixture(20, 23, cupDay, 2024, 0, stage: 2, round: 1, kind: 1), .. new byte[64]]));
+            .. new ZstdSharp.Compressor().Wrap([.. filler,
+                .. Files.Score(3, 1, [(501, true, 12, 0), (501, true, 30, 0), (601, true, 44, 0), (502, false, 80, 0), .. Enumerable.Repeat((0, true, 0, 4), 76)]),
+                .. Files.Fixture(20, 23, cupDay, 2024, 0, stage: 2, round: 1, kind: 1), .. new byte[64]]).ToArray()]));
         Files.Write(CupHistory.File, 8, new Bin(12).I(0, 20).I(4, 61).H(8, 2024).H(10, 2024), new Bin(12).I(0, 23).I(4, 61).H(8, 2024).H(10, 2024),
             new Bin(12).I(0, 20).I(4, 60).H(8, 2023).H(10, 2023), new Bin(12).I(0, 99).I(4, 61).H(8, 2024).H(10, 2024));
         var career = new SnapshotCareer([new("2024-07-01", "2025-05-01", 100, null, 100, null, null, null,
             [new(2025, 5, 1, 3, 2, 2, 0, 0, 3, 1, 6)])], [], []);
-        var teams = new Dictionary<int, (int Club, int Team)> { [20] = (100, 100), [22] = (200, 200), [23] = (300, 300) };
+        var teams = FixtureArchive.TeamsByIndex([new(100, 1, "", "", null, 5, [new(100, 20, "")]),
+            new(200, 2, "", "", null, 5, [new(200, 22, "")]), new(300, 3, "", "", null, 5, [new(301, 23, "")])]);
         var rounds = new Dictionary<int, (int? Competition, string Name)> { [60] = (9, "Erste Runde"), [61] = (9, "Achtelfinale") };
 
         var rows = FixtureArchive.Read(path, teams, career, "2025-05-01", _ => 5, rounds);
 
         var tie = Assert.Single(rows);
-        Assert.Equal(("2024-10-30", 100, 300, 9, "Achtelfinale", null), (tie.Date, tie.HomeClub, tie.AwayClub, tie.Competition, tie.RoundName, tie.Matchday));
-        Assert.Equal(4, tie.Goals!.Count);
+        Assert.Equal(("2024-10-30", 100, 300, 301, 9, "Achtelfinale", null), (tie.Date, tie.HomeClub, tie.AwayClub, tie.AwayTeam, tie.Competition, tie.RoundName, tie.Matchday));
+        Assert.Equal(4, tie.Goals?.Count);
         Assert.Equal(new[] { 20, 23 }, CupHistory.RoundsOf(new HashSet<int> { 20, 23 }).Keys.Order());
+
+        // With no cup history of the user's team, the opponent's alone places the tie, without a round.
+        Files.Write(CupHistory.File, 8, new Bin(12).I(0, 23).I(4, 61).H(8, 2024).H(10, 2024));
+        var placed = Assert.Single(FixtureArchive.Read(path, teams, career, "2025-05-01", _ => 5, rounds));
+        Assert.Equal((9, null), (placed.Competition, placed.RoundName));
     }
 }

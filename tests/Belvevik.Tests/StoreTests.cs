@@ -145,7 +145,7 @@ public class StoreTests
             File.WriteAllText(Path.Combine(dir, "config.xml"), $"<record><list id=\"maps\">{xml}</list></record>");
             foreach (var p in pictures) File.WriteAllBytes(Path.Combine(dir, p), [1]);
         }
-        Config("Normal", "<record from=\"crest\" to=\"graphics/pictures/club/42/logo\"/>", "crest.png");
+        Config("Normal", "<record from=\"crest\" to=\"graphics/pictures/club/42/logo\"/><record from=\"crest\" to=\"graphics/pictures/club/42/flag\"/>", "crest.png");
         Config("Extra", "<record from=\"other\" to=\"graphics/pictures/club/42/logo\"/><record from=\"flag\" to=\"graphics/pictures/nation/r-3/flag\"/>", "other.jpg", "flag.png");
         Config("Alternatives", "<record from=\"face\" to=\"graphics/pictures/person/7/portrait\"/>", "face.png");
         var target = Path.Combine(Files.Home, "career");
