@@ -15,30 +15,30 @@ public static class FixtureArchive
     public const string Part = "rgman/fix_man.dat";
 
     public static List<SnapshotResult> Read(string saveFile,
-        IReadOnlyDictionary<int, (int Club, int Team)> teams, SnapshotCareer career, string gameDate,
+        IReadOnlyDictionary<int, (int Team, int Club)> teams, SnapshotCareer career, string gameDate,
         Func<int, int?> leagueOf, IReadOnlyDictionary<int, (int? Competition, string Name)> rounds = null)
     {
         if (!File.Exists(saveFile)) return [];
-        var merge = new SaveFile(saveFile);
-        if (!merge.Has(Part)) return [];
-        // Each club maps to its first team index. The own keys and the cup lookups use these
+        var save = new SaveFile(saveFile);
+        if (!save.Has(Part)) return [];
+        // Each team id maps to its first team index. The own keys and the cup lookups use these
         // indices, not team ids.
-        var teamOf = teams.GroupBy(t => t.Value.Club).ToDictionary(g => g.Key, g => g.First().Key);
+        var teamOf = teams.GroupBy(t => t.Value.Team).ToDictionary(g => g.Key, g => g.First().Key);
         var season = SeasonOf(gameDate);
         // The user's own teams by season: every recorded league season, and the current league of a
         // station that has not ended.
         var own = new Dictionary<(int Team, int Season), int>();
         foreach (var station in career.Stations)
         {
-            if (station.Club is not { } cls || station.Team is not { } team || !teamOf.TryGetValue(team, out var idx)) continue;
+            if (station.Club is not { } club || station.Team is not { } team || !teamOf.TryGetValue(team, out var idx)) continue;
             foreach (var entry in station.Seasons ?? [])
                 if (entry.Competition is { } c) own[(idx, entry.Year - 1)] = c;
             // TryAdd keeps a recorded season over the guessed current league.
-            if (station.End is null && leagueOf(cls) is { } current)
+            if (station.End is null && leagueOf(club) is { } current)
                 own.TryAdd((idx, season), current);
         }
         if (own.Count == 0) return [];
-        var all = Scan(merge.Read(Part));
+        var all = Scan(save.Read(Part));
         // A negative Matchday marks every fixture that is not a league fixture. These are the cup
         // candidates below.
         var league = all.Where(f => f.Matchday >= 0).ToList();
@@ -61,7 +61,7 @@ public static class FixtureArchive
             foreach (var f in league)
                 if (f.Season == fixtureSeason && teamsInLeague.Contains(f.Home) && teamsInLeague.Contains(f.Away)
                     && teams.TryGetValue(f.Home, out var home) && teams.TryGetValue(f.Away, out var away))
-                    rows.Add(new SnapshotResult(f.Date, home.Club, away.Club, home.Team, away.Team, f.HomeGoals, f.AwayGoals,
+                    rows.Add(new SnapshotResult(f.Date, home.Team, away.Team, home.Club, away.Club, f.HomeGoals, f.AwayGoals,
                         f.HomePenalties, f.AwayPenalties, id, f.Season, f.Matchday, f.Neutral ? 0 : null, f.Attendance,
                         null, f.Home == team || f.Away == team ? f.Goals : null));
         }
@@ -75,16 +75,16 @@ public static class FixtureArchive
         foreach (var f in cups)
             Trace?.Invoke($"raw cup {f.Date} {f.Home}{(teams.ContainsKey(f.Home) ? "" : "?")}-{f.Away}{(teams.ContainsKey(f.Away) ? "" : "?")} {f.HomeGoals}:{f.AwayGoals} " +
                 $"stage {f.Stage} round {f.Round} kind {f.Kind} | home history {string.Join(",", teamHits.GetValueOrDefault(f.Home)?.Where(r => r.Season == f.Season).Select(r => r.Round) ?? [])} | away history {string.Join(",", teamHits.GetValueOrDefault(f.Away)?.Where(r => r.Season == f.Season).Select(r => r.Round) ?? [])}");
-        var named = new List<(Fixture F, int Team, int Round)>();
+        var named = new List<(Fixture F, int Team, int Competition)>();
         foreach (var f in cups)
         {
             // A tie belongs to a competition both teams have in their history for its season; the most
             // frequent one shared wins.
-            if (!teamHits.TryGetValue(f.Home, out var ha) || !teamHits.TryGetValue(f.Away, out var hb)) continue;
+            if (!teamHits.TryGetValue(f.Home, out var homeHistory) || !teamHits.TryGetValue(f.Away, out var awayHistory)) continue;
             // Only competitions the away team's history has in this season count for the match
             // with the home team.
-            var awayComps = hb.Where(r => InSeason(r, f)).Select(r => compOf(r.Round)).OfType<int>().ToHashSet();
-            if (ha.Where(r => InSeason(r, f)).Select(r => compOf(r.Round)).OfType<int>().Where(awayComps.Contains)
+            var awayComps = awayHistory.Where(r => InSeason(r, f)).Select(r => compOf(r.Round)).OfType<int>().ToHashSet();
+            if (homeHistory.Where(r => InSeason(r, f)).Select(r => compOf(r.Round)).OfType<int>().Where(awayComps.Contains)
                 .GroupBy(c => c).OrderByDescending(g => g.Count()).Select(g => (int?)g.Key).FirstOrDefault() is { } comp)
                 named.Add((f, own.ContainsKey((f.Home, f.Season)) ? f.Home : f.Away, comp));
         }
@@ -93,9 +93,9 @@ public static class FixtureArchive
         {
             var ownTeam = own.ContainsKey((f.Home, f.Season)) ? f.Home : f.Away;
             var other = ownTeam == f.Home ? f.Away : f.Home;
-            if (!teamHits.TryGetValue(other, out var owned))
+            if (!teamHits.TryGetValue(other, out var history))
                 continue;
-            var cands = owned.Where(r => InSeason(r, f)).Select(r => compOf(r.Round)).OfType<int>().Distinct().ToList();
+            var cands = history.Where(r => InSeason(r, f)).Select(r => compOf(r.Round)).OfType<int>().Distinct().ToList();
             if (cands.Count == 1) named.Add((f, ownTeam, cands[0]));
         }
         // A first leg with no second leg takes the competition of the user's other ties of the same
@@ -107,23 +107,22 @@ public static class FixtureArchive
             // Only ties already placed for this team in the same season, stage and kind are
             // considered.
             var same = named.Where(x => x.Team == ownTeam && x.F.Season == f.Season && x.F.Stage == f.Stage && x.F.Kind == f.Kind).ToList();
-            var rest = same.Select(x => x.Round).Distinct().ToList();
+            var rest = same.Select(x => x.Competition).Distinct().ToList();
             // When several competitions remain, those already holding a tie with this stage key
             // are dropped, since a round takes one tie per competition.
             if (rest.Count > 1)
-                rest = rest.Where(c => !same.Any(x => x.Round == c && StageKey(x.F) == StageKey(f))).ToList();
+                rest = rest.Where(c => !same.Any(x => x.Competition == c && StageKey(x.F) == StageKey(f))).ToList();
             if (rest.Count == 1)
                 named.Add((f, ownTeam, rest[0]));
         }
-        foreach (var g in named.GroupBy(x => (x.Team, x.F.Season, x.Round)))
+        foreach (var g in named.GroupBy(x => (x.Team, x.F.Season, x.Competition)))
         {
-            // The group's key Round is the competition id. The history rounds of that competition,
-            // in id order, are matched to the group's stage keys in order.
-            var names = teamHits.GetValueOrDefault(g.Key.Team, []).Where(r => InSeason(r, g.First().F) && compOf(r.Round) == g.Key.Round)
+            // The history rounds of the group's competition, in id order, are matched to the group's stage keys in order.
+            var names = teamHits.GetValueOrDefault(g.Key.Team, []).Where(r => InSeason(r, g.First().F) && compOf(r.Round) == g.Key.Competition)
                 .Select(r => r.Round).Distinct().Order().ToList();
             var keys = g.Select(x => StageKey(x.F)).Distinct().Order().ToList();
             Trace?.Invoke($"group {g.Key}: names {string.Join(",", names)} keys {string.Join(",", keys)} dates {string.Join(",", g.Select(x => x.F.Date))}");
-            var rnds = rounds.Where(r => r.Value.Competition == g.Key.Round && r.Value.Name.Length > 0).OrderBy(r => r.Key).Select(r => r.Value.Name).ToList();
+            var rnds = rounds.Where(r => r.Value.Competition == g.Key.Competition && r.Value.Name.Length > 0).OrderBy(r => r.Key).Select(r => r.Value.Name).ToList();
             foreach (var (f, team, comp) in g)
             {
                 if (!teams.TryGetValue(f.Home, out var home) || !teams.TryGetValue(f.Away, out var away)) continue;
@@ -134,14 +133,14 @@ public static class FixtureArchive
                 // the history has rounds, the kind-3 fallback or no label applies.
                 var label = i < names.Count && rounds.TryGetValue(names[i], out var rd) && rd.Name.Length > 0
                     ? rd.Name : f.Kind == 3 && f.Stage == 0 && f.Round < rnds.Count ? rnds[f.Round] : null;
-                rows.Add(new SnapshotResult(f.Date, home.Club, away.Club, home.Team, away.Team, f.HomeGoals, f.AwayGoals,
+                rows.Add(new SnapshotResult(f.Date, home.Team, away.Team, home.Club, away.Club, f.HomeGoals, f.AwayGoals,
                     f.HomePenalties, f.AwayPenalties, comp, f.Season, null, f.Neutral ? 0 : null, f.Attendance, label, f.Goals));
             }
         }
         // Ties no competition was found for are kept without one where their goals were read.
         foreach (var f in cups.Except(named.Select(x => x.F)))
             if (f.Goals is not null && teams.TryGetValue(f.Home, out var home) && teams.TryGetValue(f.Away, out var away))
-                rows.Add(new SnapshotResult(f.Date, home.Club, away.Club, home.Team, away.Team, f.HomeGoals, f.AwayGoals,
+                rows.Add(new SnapshotResult(f.Date, home.Team, away.Team, home.Club, away.Club, f.HomeGoals, f.AwayGoals,
                     f.HomePenalties, f.AwayPenalties, null, f.Season, null, f.Neutral ? 0 : null, f.Attendance, null, f.Goals));
         return rows;
     }
@@ -150,7 +149,7 @@ public static class FixtureArchive
     /// When teams share an index, the one whose id equals its club's id is kept, then the lowest
     /// index order decides among the rest.
     /// </summary>
-    public static Dictionary<int, (int Club, int Team)> TeamsByIndex(IEnumerable<SnapshotClub> clubs) =>
+    public static Dictionary<int, (int Team, int Club)> TeamsByIndex(IEnumerable<SnapshotClub> clubs) =>
         clubs.SelectMany(c => c.Teams.Select(t => (t.Index, t.Id, Club: c.Id)))
             .OrderBy(t => t.Club == t.Id ? 0 : 1).ThenBy(t => t.Index).DistinctBy(t => t.Index)
             .ToDictionary(t => t.Index, t => (t.Id, t.Club));
@@ -235,14 +234,14 @@ public static class FixtureArchive
                 // score where present), the shootout, the attendance and the goal list.
                 s.HasResult = true;
                 s.Id = BitConverter.ToInt32(b.Slice(i + 1));
-                var hp = b[i + 6] != 255;
-                var ap = b[i + 7] != 255;
+                var extraTime = b[i + 6] != 255;
+                var shootout = b[i + 7] != 255;
                 // A present byte at +6 is the after-extra-time score and replaces the regular one
                 // at +5. The away side is at +10 and +9.
-                s.HomeGoals = hp ? b[i + 6] : b[i + 5];
-                s.AwayGoals = hp ? b[i + 10] : b[i + 9];
-                s.HomePenalties = ap ? b[i + 7] : null;
-                s.AwayPenalties = ap ? b[i + 11] : null;
+                s.HomeGoals = extraTime ? b[i + 6] : b[i + 5];
+                s.AwayGoals = extraTime ? b[i + 10] : b[i + 9];
+                s.HomePenalties = shootout ? b[i + 7] : null;
+                s.AwayPenalties = shootout ? b[i + 11] : null;
                 s.Attendance = BitConverter.ToInt32(b.Slice(i + 13));
                 s.Goals = GoalsAfter(b, i, s.HomeGoals, s.AwayGoals);
                 i += 16;
@@ -258,7 +257,7 @@ public static class FixtureArchive
                     // Only the low 9 bits hold the day of the year. Day 32 of 2024 becomes
                     // 2024-02-01.
                     var day = BitConverter.ToUInt16(b.Slice(p)) & 0x01FF;
-                    var matchday = BitConverter.ToUInt16(b.Slice(p + 13));
+                    var season = BitConverter.ToUInt16(b.Slice(p + 13));
                     // The date is accepted only for years 1900 to 2200 and a day from 1 to 366.
                     // Anything else is scanned on as ordinary bytes.
                     if (year >= 1900 && year <= 2200 && day is >= 1 and <= 366)
@@ -266,14 +265,10 @@ public static class FixtureArchive
                         var home = BitConverter.ToInt32(b.Slice(i + 3));
                         var away = BitConverter.ToInt32(b.Slice(i + 10));
                         // A league fixture carries its matchday; any other gets -1.
-                        var hour = b[p + 23] == 0 && b[p + 24] == 255 ? b[p + 25] : -1;
-                        // The positional arguments put the value read at p+13 into the fixture's
-                        // Season and the byte at p+25 (or -1) into its Matchday. Every later
-                        // season and league test works on these two fields, so reordering them
-                        // here changes what a league season is.
-                        if (s.HasResult && s.Id != -1 && matchday > 0 && hour != 255)
+                        var matchday = b[p + 23] == 0 && b[p + 24] == 255 ? b[p + 25] : -1;
+                        if (s.HasResult && s.Id != -1 && season > 0 && matchday != 255)
                             list.Add(new Fixture(home, away,
-                                new DateTime(year, 1, 1).AddDays(day - 1).ToString("yyyy-MM-dd"), matchday, hour,
+                                new DateTime(year, 1, 1).AddDays(day - 1).ToString("yyyy-MM-dd"), season, matchday,
                                 s.HomeGoals, s.AwayGoals, s.Attendance, b[p + 23], b[p + 25], b[p + 27],
                                 b[i + 7] == 2, b[i] == 0, s.HomePenalties, s.AwayPenalties, s.Goals));
                         // A score is used by at most one fixture. A fixture with no score pending
@@ -302,16 +297,16 @@ public static class FixtureArchive
         for (var k = 0; k < n; k++)
         {
             var e = o + 29 + 16 * k;
-            var owner = BitConverter.ToInt32(b.Slice(e));
-            var scorer = BitConverter.ToInt32(b.Slice(e + 4));
-            var home1 = b[e + 12];
+            var scorer = BitConverter.ToInt32(b.Slice(e));
+            var assist = BitConverter.ToInt32(b.Slice(e + 4));
+            var side = b[e + 12];
             var type = b[e + 13];
             var min = b[e + 14];
             // One implausible row rejects the whole list rather than dropping that row.
-            if (home1 > 1 || min > 150) return null;
+            if (side > 1 || min > 150) return null;
             if (type is not (4 or 5))
-                goals.Add(new SnapshotGoal(min, home1 == 0, owner is >= 0 ? owner : null,
-                    scorer is >= 0 ? scorer : null, type));
+                goals.Add(new SnapshotGoal(min, side == 0, scorer is >= 0 ? scorer : null,
+                    assist is >= 0 ? assist : null, type));
         }
         // The list is kept only if the counted goals and the home goals both match the score. A
         // 2:1 result needs three rows, two of them home.

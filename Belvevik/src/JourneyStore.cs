@@ -101,15 +101,15 @@ public sealed class JourneyStore(string folder)
         if (full.SaveName is { } saveName)
         {
             HashSet<int> own = [.. (full.Career?.Stations ?? []).Select(s => s.Club).Append(manager.Club).OfType<int>()];
-            // Despite its name, this maps a player's index to his id, as TransferArchive expects.
-            Dictionary<int, int> playerClub = full.Players.DistinctBy(p => p.Index).ToDictionary(p => p.Index, p => p.Id);
+            // A player's index to his id, as TransferArchive expects.
+            Dictionary<int, int> playerOfIndex = full.Players.DistinctBy(p => p.Index).ToDictionary(p => p.Index, p => p.Id);
             // DistinctBy keeps the first club for a team index, so ToDictionary cannot fail on a
             // duplicate key.
             Dictionary<int, int> clubOfTeam = full.Clubs.SelectMany(c => c.Teams.Select(t => (t.Index, c.Id))).DistinctBy(t => t.Index).ToDictionary(t => t.Index, t => t.Id);
 
             try
             {
-                foreach ((int player, List<SnapshotTransfer> transfers) in TransferArchive.Read(MatchArchive.SaveFileOf(saveName), playerClub, clubOfTeam))
+                foreach ((int player, List<SnapshotTransfer> transfers) in TransferArchive.Read(MatchArchive.SaveFileOf(saveName), playerOfIndex, clubOfTeam))
                     if (transfers.Any(t => t.To is int a && own.Contains(a) || t.From is int b && own.Contains(b)))
                         keep.Add(player);
             }
@@ -312,9 +312,9 @@ public sealed class JourneyStore(string folder)
         foreach (SnapshotLeagueStats stats in s.LeagueStats)
             Comp(stats.Competition);
 
-        // Staff of his own clubs always stay; of the other core clubs only staff with job 16 are
+        // Staff of his own clubs always stay; of the other core clubs only the head coaches are
         // kept.
-        List<SnapshotStaff> staff = s.Staff.Where(x => x.Club is { } club && (own.Contains(club) || (x.Job == 16 && core.Contains(club)))).ToList();
+        List<SnapshotStaff> staff = s.Staff.Where(x => x.Club is { } club && (own.Contains(club) || (x.Job == Snapshot.HeadCoach && core.Contains(club)))).ToList();
         foreach (SnapshotStaff x in staff)
             foreach (SnapshotManagerJob job in x.Jobs ?? [])
                 Comp(job.League);

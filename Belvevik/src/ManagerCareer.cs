@@ -33,7 +33,7 @@ public static class ManagerCareer
         var m = game.Memory;
         int personIndex = m.Read<int>(person + 8); // stored person id, the key the manager history uses
 
-        var rows = new List<(int date, int status, ulong team, long byteObserved)>();
+        var rows = new List<(int date, int status, ulong team, long value)>();
         foreach (ulong inst in game.FindInstances(game.Rtti.Get(TimelineClass)).Distinct())
         {
             var row = new byte[72];
@@ -50,8 +50,8 @@ public static class ManagerCareer
         rows.Sort((a, b) => a.date.CompareTo(b.date));
 
         // Open/end on the same club chains as one station; a different team starts a new one.
-        var open = new List<(int team, ulong club)>();
-        var gap = new List<(int start, int? end, ulong club)>();
+        var open = new List<(int start, ulong team)>();
+        var spells = new List<(int start, int? end, ulong team)>();
         foreach (var r in rows)
         {
             // Status 5 opens a spell at a team and status 6 ends the earliest still-open spell at
@@ -59,40 +59,40 @@ public static class ManagerCareer
             if (r.status == 5) open.Add((r.date, r.team));
             else if (r.status == 6)
             {
-                int i = open.FindIndex(o => o.club == r.team);
-                if (i >= 0) { gap.Add((open[i].team, r.date, r.team)); open.RemoveAt(i); }
+                int i = open.FindIndex(o => o.team == r.team);
+                if (i >= 0) { spells.Add((open[i].start, r.date, r.team)); open.RemoveAt(i); }
             }
         }
         // Spells still open have no end date and run to today.
-        gap.AddRange(open.Select(o => (o.team, (int?)null, o.club)));
-        gap.Sort((a, b) => a.start.CompareTo(b.start));
+        spells.AddRange(open.Select(o => (o.start, (int?)null, o.team)));
+        spells.Sort((a, b) => a.start.CompareTo(b.start));
 
         // If today's date can't be read, open spells run to int.MaxValue, which LeagueSeasons
         // treats as DateTime.MaxValue.
         int today = Promises.Today(game) is { IsValid: true } t ? t.Raw : int.MaxValue;
-        var stationSpans = gap
-            .Select(g => (OwnClubOf(g.club), g.start, g.end ?? today))
+        var stationSpans = spells
+            .Select(g => (OwnClubOf(g.team), g.start, g.end ?? today))
             .ToList();
-        var stationMatchSpans = gap
-            .Select(g => (Team: OwnClubOf(g.club).TeamId, Start: g.start, End: g.end ?? today))
+        var stationMatchSpans = spells
+            .Select(g => (Team: OwnClubOf(g.team).TeamId, Start: g.start, End: g.end ?? today))
             .ToList();
 
         var compHistory = File.Exists(CompHistoryFile) ? ReadShared(CompHistoryFile) : [];
         var records = ManagerRecords(personIndex);
         var leagues = LeagueSeasons(m, compHistory, stationMatchSpans, competitions);
         var stations = new List<SnapshotStation>();
-        for (int i = 0; i < gap.Count; i++)
+        for (int i = 0; i < spells.Count; i++)
         {
-            var (start, end, team) = gap[i];
+            var (start, end, team) = spells[i];
             var own = OwnClubOf(team);
             // History records are keyed only by person and start date, so a record within 7 days
             // of the spell start is taken. A default tuple with date 0 means no match, and the
             // results stay null.
             var rec = records.FirstOrDefault(r => Math.Abs(DaysBetween(r.date, start)) <= 7);
             stations.Add(new SnapshotStation(Iso(start), Iso(end), own.Club, own.National, own.Owner,
-                rec.date == 0 ? null : (int?)rec.w,
-                rec.date == 0 ? null : (int?)rec.d,
-                rec.date == 0 ? null : (int?)rec.l,
+                rec.date == 0 ? null : rec.won,
+                rec.date == 0 ? null : rec.drawn,
+                rec.date == 0 ? null : rec.lost,
                 own.Club.HasValue ? leagues.GetValueOrDefault(i) : null));
         }
 
@@ -109,8 +109,8 @@ public static class ManagerCareer
         {
             // Offset 12 is the owner id and offset 8 is the team id. A null team or failed read
             // gives owner 0 and team id -1.
-            int owner = team != 0 && m.TryRead<int>(team + 12, out int ew) ? ew : 0;
-            int teamId = team != 0 && m.TryRead<int>(team + 8, out int ed) ? ed : -1;
+            int owner = team != 0 && m.TryRead<int>(team + 12, out int id) ? id : 0;
+            int teamId = team != 0 && m.TryRead<int>(team + 8, out int index) ? index : -1;
             bool national = game.ClassOf(team)?.Name == "db::NATIONAL_TEAM";
             // A national team reports its owner as National and no club. A club team reports the
             // club id from clubOfTeam, or null when that team isn't in the map.
@@ -122,13 +122,13 @@ public static class ManagerCareer
         {
             var stationOwn = OwnClubOf(e.team);
             return new SnapshotCareerEvent(Iso(e.date) ?? "", e.status,
-                stationOwn.Club, stationOwn.Club is null ? stationOwn.National : null, e.byteObserved);
+                stationOwn.Club, stationOwn.Club is null ? stationOwn.National : null, e.value);
         }).ToList());
     }
 
     // TC_MANAGER_HISTORY_DT: 31-byte records after an 8-byte header:
     //   person 4@0 | start 4@4 | wins u16@20 | draws u16@22 | losses u16@24.
-    private static List<(int date, int w, int d, int l)> ManagerRecords(int personIndex)
+    private static List<(int date, int won, int drawn, int lost)> ManagerRecords(int personIndex)
     {
         var r = new List<(int, int, int, int)>();
         if (!File.Exists(ManagerHistoryFile)) return r;
@@ -153,27 +153,27 @@ public static class ManagerCareer
         if (compHistory.Length == 0 || !File.Exists(LeagueHistory.File)) return result;
 
         var league = ReadShared(LeagueHistory.File);
-        var leagueSeasons = new HashSet<int>();
+        var leagueCompetitions = new HashSet<int>();
         for (int o = 8; o + 24 <= league.Length; o += 24)
-            leagueSeasons.Add(league[(o + 2)..][..2] is { } b ? BinaryPrimitives.ReadUInt16LittleEndian(b) : 0);
+            leagueCompetitions.Add(BinaryPrimitives.ReadUInt16LittleEndian(league.AsSpan(o + 2)));
 
-        (ulong dbo, long endByte) = LeagueHistory.FindLists(m, "tc_league_history_ls");
-        // An endByte of 0 means the lists weren't found in memory.
-        if (endByte == 0) return result;                        // no lists found
+        (ulong lists, long count) = LeagueHistory.FindLists(m, "tc_league_history_ls");
+        // A count of 0 means the lists weren't found in memory.
+        if (count == 0) return result;                        // no lists found
 
-        var ranges = LeagueHistory.ReadAll(m, dbo, endByte);
+        var ranges = LeagueHistory.ReadAll(m, lists, count);
         for (int s = 0; s < jobs.Count; s++)
         {
-            (int club, int from, int end) = jobs[s];
-            if (club < 0) continue;                             // unreadable team
+            (int team, int from, int end) = jobs[s];
+            if (team < 0) continue;                             // unreadable team
             var competitionsOfClub = new List<(int Season, int Competition, int Position)>();
             for (int o = 8; o + 55 <= compHistory.Length; o += 55)
             {
                 int compId = BinaryPrimitives.ReadInt32LittleEndian(compHistory.AsSpan(o));
-                if (!leagueSeasons.Contains(compId)) continue;
+                if (!leagueCompetitions.Contains(compId)) continue;
                 // The three team slots are 1st, 2nd and 3rd, so slot j gives position j + 1.
                 for (int j = 0; j < 3; j++)
-                    if (BinaryPrimitives.ReadInt32LittleEndian(compHistory.AsSpan(o + 8 + j * 4)) == club)
+                    if (BinaryPrimitives.ReadInt32LittleEndian(compHistory.AsSpan(o + 8 + j * 4)) == team)
                         competitionsOfClub.Add((BinaryPrimitives.ReadUInt16LittleEndian(compHistory.AsSpan(o + 4)),
                             compId, j + 1));
             }

@@ -121,9 +121,9 @@ public static class MatchArchive
     private static Record Parse(byte[] f, int home, int away)
     {
         var names = Names(f);
-        var lists = new Dictionary<int, List<List<(int ID, int Slot, int Flags, int Team)>>>
+        var lists = new Dictionary<int, List<List<(int Id, int Slot, int Position, int Side)>>>
             { [home] = [], [away] = [] };
-        List<(int ID, int Slot, int Flags, int Team)> pending = null;
+        List<(int Id, int Slot, int Position, int Side)> pending = null;
         int end = 0;
 
         for (int o = 1; o + 64 <= f.Length; o++)
@@ -179,34 +179,34 @@ public static class MatchArchive
     }
 
     /// <summary>The starting slots (up to ten) are taken from the lists with the most of them first,
-    /// one player per slot; other players come in with their role when it lies between eleven and
+    /// one player per slot; other players come in with their slot when it lies between eleven and
     /// 126.</summary>
-    private static List<SnapshotLineupPlayer> Lineup(List<List<(int ID, int Slot, int Flags, int Team)>> lists,
+    private static List<SnapshotLineupPlayer> Lineup(List<List<(int Id, int Slot, int Position, int Side)>> lists,
         Dictionary<int, string> names)
     {
-        var by = new Dictionary<int, (int Role, int Flags, int Team)>();
+        var by = new Dictionary<int, (int Slot, int Position, int Side)>();
         var slotUsed = new HashSet<int>();
         foreach (var p in lists.OrderByDescending(l => l.Count(p => p.Slot <= 10)).SelectMany(l => l))
         {
             // Each starting slot goes to one player only, taken from the list with the most
             // starters, so a partial list cannot displace a full one.
-            if (p.Slot > 10 || by.ContainsKey(p.ID) || !slotUsed.Add(p.Slot)) continue;
-            by[p.ID] = (p.Slot, p.Flags, p.Team);
+            if (p.Slot > 10 || by.ContainsKey(p.Id) || !slotUsed.Add(p.Slot)) continue;
+            by[p.Id] = (p.Slot, p.Position, p.Side);
         }
         foreach (var p in lists.SelectMany(l => l))
         {
-            if (by.TryGetValue(p.ID, out var have))
+            if (by.TryGetValue(p.Id, out var have))
             {
-                // A player first seen with zero flags takes the first non-zero flags and team met
-                // later.
-                if (have.Flags == 0 && p.Flags != 0) by[p.ID] = have with { Flags = p.Flags, Team = p.Team };
+                // A player first seen with position zero takes the first non-zero position and side
+                // met later.
+                if (have.Position == 0 && p.Position != 0) by[p.Id] = have with { Position = p.Position, Side = p.Side };
             }
-            else if (p.Slot is > 10 and < 127) by[p.ID] = (p.Slot, p.Flags, p.Team);
+            else if (p.Slot is > 10 and < 127) by[p.Id] = (p.Slot, p.Position, p.Side);
         }
 
-        return by.OrderBy(p => p.Value.Role)
-            .Select(p => new SnapshotLineupPlayer(p.Key, names.GetValueOrDefault(p.Key, ""), p.Value.Role,
-                p.Value.Flags, p.Value.Team))
+        return by.OrderBy(p => p.Value.Slot)
+            .Select(p => new SnapshotLineupPlayer(p.Key, names.GetValueOrDefault(p.Key, ""), p.Value.Slot,
+                p.Value.Position, p.Value.Side))
             .ToList();
     }
 

@@ -22,7 +22,7 @@ public static class PlayerSeasons
     /// <summary>Alle Saisons der gegebenen Spieler, samt der laufenden Saison aus dem
     /// Speicher. Sätze mit einem Jahr vor 1900 oder nach 2200 werden verworfen.</summary>
     public static Dictionary<int, List<SnapshotSeason>> Read(FmGame game, IReadOnlyDictionary<int, ulong> players,
-        IReadOnlyDictionary<int, (int league, int team)> teams, IReadOnlyDictionary<int, int> leagues)
+        IReadOnlyDictionary<int, (int Team, int Club)> teams, IReadOnlyDictionary<int, int> leagues)
     {
         var result = new Dictionary<int, List<SnapshotSeason>>();
         var memory = game.Memory;
@@ -60,18 +60,18 @@ public static class PlayerSeasons
                     continue;
                 file.Position = Header + offset;
                 file.ReadExactly(record);
-                int year = BitConverter.ToInt32(record, 1);
+                int teamIndex = BitConverter.ToInt32(record, 1);
                 int start = BitConverter.ToUInt16(record, 11);
                 // The start year must lie between 1900 and 2200. A negative value at byte 1 drops
                 // the record as well.
-                if (year < 0 || start < 1900 || start > 2200)
+                if (teamIndex < 0 || start < 1900 || start > 2200)
                     continue;
                 // A record with no appearances and no minutes adds nothing.
                 if (record[26] == 0 && BitConverter.ToUInt16(record, 15) == 0)
                     continue; // Saison ohne Einsatz.
-                (int league, int team)? team = teams.TryGetValue(year, out var found) ? found : null;
+                (int Team, int Club)? team = teams.TryGetValue(teamIndex, out var found) ? found : null;
                 int? league = leagues.TryGetValue(BitConverter.ToUInt16(record, 5), out int l) ? l : null;
-                seasons.Add(new SnapshotSeason(start, team?.team, team?.league, league,
+                seasons.Add(new SnapshotSeason(start, team?.Club, team?.Team, league,
                     record[31], BitConverter.ToUInt16(record, 15), record[26], record[27], record[28], record[29],
                     null, BitConverter.ToUInt16(record, 13)));
             }
@@ -91,22 +91,22 @@ public static class PlayerSeasons
     /// <summary>Die Spieler, die unter den gegebenen Anstellungen (Team, Beginn, Ende)
     /// eine Saison mit Einsätzen für dieses Team haben. Das Prädikat testet, ob eine
     /// Anstellung mindestens 60 Tage einer Saison (1. Juli bis 30. Juni) abdeckt.</summary>
-    public static HashSet<int> Companions(FmGame game, IReadOnlyCollection<(int, DateTime, DateTime)> jobs,
+    public static HashSet<int> Companions(FmGame game, IReadOnlyCollection<(int Team, DateTime Start, DateTime End)> jobs,
         IReadOnlyDictionary<int, int> playerOfList, IProgress<string>? progress = null)
     {
         // Overlap of a job with the season from 1 July to 30 June, clamped at both ends. Example:
         // a job from 2020-05-01 to 2020-09-15, tested for 2020, runs from 2020-07-01 to
         // 2020-09-15. That is 76 days, so it counts.
-        bool Counts(int team, int year) => jobs.Any(j => j.Item1 == team
-            && ((j.Item3 < new DateTime(year + 1, 6, 30) ? j.Item3 : new DateTime(year + 1, 6, 30))
-                - (j.Item2 > new DateTime(year, 7, 1) ? j.Item2 : new DateTime(year, 7, 1))).TotalDays >= 60);
+        bool Counts(int team, int year) => jobs.Any(j => j.Team == team
+            && ((j.End < new DateTime(year + 1, 6, 30) ? j.End : new DateTime(year + 1, 6, 30))
+                - (j.Start > new DateTime(year, 7, 1) ? j.Start : new DateTime(year, 7, 1))).TotalDays >= 60);
 
         var result = new HashSet<int>();
         var memory = game.Memory;
         // Without jobs or the file, no player can qualify, so the result is empty.
         if (jobs.Count == 0 || !File.Exists(HistoryFile))
             return result;
-        var mine = jobs.Select(j => j.Item1).ToHashSet();
+        var mine = jobs.Select(j => j.Team).ToHashSet();
 
         // 1. die FM-Saisons unserer Vereine aus der Datei
         var offsets = new HashSet<uint>();
@@ -129,7 +129,7 @@ public static class PlayerSeasons
                         || !Counts(BitConverter.ToInt32(buffer, p + 1), BitConverter.ToUInt16(buffer, p + 11)))
                         continue; // fremdes Team, keine Spiele oder zu kurz dort.
                     // Offsets are counted from the end of the header. This is the same base the
-                    // iterator lists use, and the same base line 72 adds Header to.
+                    // iterator lists use, and the same base Read adds Header to.
                     offsets.Add((uint)(offset + p));
                 }
                 // Advance only by whole records. A partial record at the end of the buffer is read
@@ -193,35 +193,35 @@ public static class PlayerSeasons
     /// <summary>Hängt die laufende Saison aus dem Spielerspeicher an, je Wettbewerbsart
     /// ein Satz.</summary>
     static void AddCurrent(FmGame game, ulong player, List<SnapshotSeason> seasons,
-        IReadOnlyDictionary<int, (int league, int team)> teams)
+        IReadOnlyDictionary<int, (int Team, int Club)> teams)
     {
         var m = game.Memory;
-        if (!m.TryRead(player + 0x108, out ulong sy) || sy == 0 || !m.TryRead(sy + 0x64, out int club))
+        if (!m.TryRead(player + 0x108, out ulong stats) || stats == 0 || !m.TryRead(stats + 0x64, out int teamIndex))
             return;
         if (Promises.Today(game) is not { IsValid: true } date)
             return;
         // Seasons are named by their start year. March 2025 belongs to season 2024, and August
         // 2025 to season 2025.
         int year = date.Year - (date.ToDateTime().Month < 7 ? 1 : 0); // Saison = Beginnjahr
-        (int league, int team)? team = teams.TryGetValue(club, out var found) ? found : null;
+        (int Team, int Club)? team = teams.TryGetValue(teamIndex, out var found) ? found : null;
         // The league is taken from the latest file season for the same team with Kind 1. It stays
         // null if there is none.
-        int? league = seasons.LastOrDefault(s => s.Club == team?.team && s.Kind == 1)?.League;
-        var z = new byte[32];
+        int? league = seasons.LastOrDefault(s => s.Club == team?.Club && s.Kind == 1)?.League;
+        var cell = new byte[32];
         // Kinds 0 to 4 each have their own cell. An empty or unreadable cell is skipped.
         for (int kind = 0; kind <= 4; kind++)
         {
-            if (!m.TryRead(sy + 0x20 + (ulong)kind * 8, out ulong cell) || cell == 0)
+            if (!m.TryRead(stats + 0x20 + (ulong)kind * 8, out ulong address) || address == 0)
                 continue;
-            if (!m.TryRead(cell, z))
+            if (!m.TryRead(address, cell))
                 continue;
-            int rated = BitConverter.ToUInt16(z, 10);
-            int apps = z[14];
+            int minutes = BitConverter.ToUInt16(cell, 10);
+            int apps = cell[14];
             // Like the file records, a competition with no appearances and no minutes is left out.
-            if (apps == 0 && rated == 0)
+            if (apps == 0 && minutes == 0)
                 continue;
-            seasons.Add(new SnapshotSeason(year, team?.team, team?.league, league,
-                kind, rated, apps, z[15], z[16], z[20], true, BitConverter.ToUInt16(z, 8)));
+            seasons.Add(new SnapshotSeason(year, team?.Club, team?.Team, league,
+                kind, minutes, apps, cell[15], cell[16], cell[20], true, BitConverter.ToUInt16(cell, 8)));
         }
     }
 }

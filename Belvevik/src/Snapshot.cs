@@ -270,22 +270,22 @@ public static class Snapshot
         // is the cutoff for which seasons count.
         int start = career!.Stations.Min(s => DateTime.Parse(s.Start).Year);
 
-        var (lists, add) = LeagueHistory.FindLists(game.Memory, "tc_league_history_ls");
-        // An add value of 0 means the history lists were not found in memory.
-        if (add == 0) return [];
+        var (lists, count) = LeagueHistory.FindLists(game.Memory, "tc_league_history_ls");
+        // A count of 0 means the history lists were not found in memory.
+        if (count == 0) return [];
 
-        var history = LeagueHistory.ReadAll(game.Memory, lists, add);
+        var history = LeagueHistory.ReadAll(game.Memory, lists, count);
         var shared = ManagerCareer.ReadShared(LeagueHistory.File);
         var clubOf = LeagueHistory.ClubOfList(history, shared, ManagerCareer.ReadShared(ManagerCareer.CompHistoryFile), clubs, comps);
 
-        var seen = new HashSet<(int Team, int DateKey)>();
+        var seen = new HashSet<(int Year, int Competition)>();
         foreach (var (list, club) in clubOf)
         {
             if (!ownClubs.Contains(club)) continue;
             foreach (var item in history[list])
             {
                 // Items are offsets into the shared file after its 8-byte header; a record needs
-                // 24 bytes, and the first two fields are read as year and date key.
+                // 24 bytes, and the first two fields are read as year and competition index.
                 int offset = 8 + (int)item;
                 // Records running past the file end or from years before the career start are
                 // skipped.
@@ -344,7 +344,7 @@ public static class Snapshot
         if (listClubs.Count == 0 || !File.Exists(ManagerCareer.ManagerHistoryFile)) return result;
         const int Size = 31;
         var data = ManagerCareer.ReadShared(ManagerCareer.ManagerHistoryFile);
-        var rows = new List<(int ClubId, int One, SiDate From, SiDate To, int Team, int List, int Contract)>();
+        var rows = new List<(int ClubId, int Person, SiDate From, SiDate To, int Won, int Drawn, int Lost)>();
         foreach (var (offset, list) in listOfRecord)
         {
             // Only records whose list maps to a known club and that fit completely inside the file
@@ -357,31 +357,31 @@ public static class Snapshot
                       BitConverter.ToUInt16(data, offset + 20), BitConverter.ToUInt16(data, offset + 22), BitConverter.ToUInt16(data, offset + 24)));
         }
         // These are the person values to identify; anything else found in memory is ignored.
-        var wanted = rows.Select(r => r.One).ToHashSet();
+        var wanted = rows.Select(r => r.Person).ToHashSet();
 
         var owners = new Dictionary<int, (int Id, string Name)>();
         var human = Promises.HumanPerson(game);
         // The human manager is checked first, so his stretches are labelled "Du" and the heap scan
         // below cannot overwrite that owner.
-        if (human != 0 && game.Memory.TryRead(human + 8, out int face) && wanted.Contains(face))
-            owners[face] = (game.Memory.Read<int>(human + 12), "Du");
+        if (human != 0 && game.Memory.TryRead(human + Index, out int humanIndex) && wanted.Contains(humanIndex))
+            owners[humanIndex] = (game.Memory.Read<int>(human + Id), "Du");
         var hits = HeapScanner.FindQwords(game.Memory, new HashSet<ulong> { staffVtable }, staffVtable, staffVtable + 1);
         // Each hit points 0x100 bytes into a staff object; Distinct keeps an object that matched
         // more than once from being read twice.
-        foreach (var obj in hits.Select(h => h.Item1 - 0x100).Distinct())
+        foreach (var obj in hits.Select(h => h.Address - PersonPart).Distinct())
         {
-            if (!game.Memory.TryRead(obj + 0x108, out int one) || !wanted.Contains(one) || owners.ContainsKey(one)) continue;
+            if (!game.Memory.TryRead(obj + PersonPart + Index, out int person) || !wanted.Contains(person) || owners.ContainsKey(person)) continue;
             // Objects that fail to read as staff are skipped, leaving their stretches with the
             // owner "?".
-            try { var s = Staff.Read(game, obj, names); owners[one] = (s.UniqueId, s.DisplayName); }
+            try { var s = Staff.Read(game, obj, names); owners[person] = (s.UniqueId, s.DisplayName); }
             catch (Exception x) when (x is InvalidOperationException or ArgumentException) { }
         }
 
         // Stretches are ordered by their raw start date; one whose owner was never found gets a
         // null id and the name "?".
         foreach (var r in rows.OrderBy(r => r.From.Raw))
-            result.Add(new SnapshotClubCoach(r.ClubId, owners.TryGetValue(r.One, out var o) ? o.Id : null,
-                owners.TryGetValue(r.One, out o) ? o.Name : "?", Date(r.From), Date(r.To), r.Team, r.List, r.Contract));
+            result.Add(new SnapshotClubCoach(r.ClubId, owners.TryGetValue(r.Person, out var o) ? o.Id : null,
+                owners.TryGetValue(r.Person, out o) ? o.Name : "?", Date(r.From), Date(r.To), r.Won, r.Drawn, r.Lost));
         return result;
     }
 
@@ -433,8 +433,8 @@ public static class Snapshot
         var list = players.ToList();
         // Team indices seen more than once keep the first club's team, so the dictionary cannot
         // throw on duplicates.
-        var teams = snapshot.Clubs.SelectMany(c => c.Teams.Select(t => (t.Index, Team: (t.Id, c.Id))))
-            .DistinctBy(t => t.Index).ToDictionary(t => t.Index, t => t.Team);
+        var teams = snapshot.Clubs.SelectMany(c => c.Teams.Select(t => (t.Index, Ids: (Team: t.Id, Club: c.Id))))
+            .DistinctBy(t => t.Index).ToDictionary(t => t.Index, t => t.Ids);
         var competitions = snapshot.Competitions.DistinctBy(c => c.Index).ToDictionary(c => c.Index, c => c.Id);
         var objects = list.Where(p => snapshot.PlayerObjects.ContainsKey(p.Id)).ToDictionary(p => p.Id, p => snapshot.PlayerObjects[p.Id]);
         var seasons = PlayerSeasons.Read(game, objects, teams, competitions);
@@ -445,7 +445,7 @@ public static class Snapshot
         var clubOfTeam = snapshot.Clubs.SelectMany(c => c.Teams.Select(t => (t.Id, c))).DistinctBy(t => t.Id)
             .ToDictionary(t => t.Id, t => t.c);
         var drawOrder = list.DistinctBy(p => p.Index).ToDictionary(p => p.Index, p => p.Id);
-        var clubOfIndex = teams.ToDictionary(t => t.Key, t => t.Value.Item2);
+        var clubOfIndex = teams.ToDictionary(t => t.Key, t => t.Value.Club);
         var transfers = Transfers.Read(drawOrder, clubOfIndex);
         // Archived deals are optional: a missing, unreadable or corrupt save file leaves the
         // transfers read from memory as they are.
@@ -541,10 +541,10 @@ public static class Snapshot
         {
             var b = new byte[128];
             if (!m.TryRead(obj, b)) continue;
-            int length = BitConverter.ToInt32(b, 12);
+            int id = BitConverter.ToInt32(b, Id);
             // Remove both tests that the id is wanted and makes sure each id yields at most one
             // stadium.
-            if (!ids.Remove(length)) continue;
+            if (!ids.Remove(id)) continue;
 
             ulong holder = BitConverter.ToUInt64(b, 96);
             var name = SiString.TryRead(m, BitConverter.ToUInt64(b, 64), 1024);
@@ -553,7 +553,7 @@ public static class Snapshot
             int? country = holder != 0 && m.TryRead<ulong>(holder + 32, out var natAddr) ? Lookup(nationId, natAddr) : null;
 
             result.Add(new SnapshotStadium(
-                Id: length, Name: name ?? "", City: city, Nation: country,
+                Id: id, Name: name ?? "", City: city, Nation: country,
                 Latitude: Math.Round(BitConverter.ToSingle(b, 112), 5),
                 Longitude: Math.Round(BitConverter.ToSingle(b, 116), 5),
                 Capacity: BitConverter.ToInt32(b, 124)));
@@ -587,13 +587,13 @@ public static class Snapshot
             return texts[p] = t;
         }
 
-        int TeamId(ulong team) => team != 0 && m.TryRead<int>(team + 12, out var id) ? id : 0;
+        int TeamId(ulong team) => team != 0 && m.TryRead<int>(team + Id, out var id) ? id : 0;
 
         var scoreOf = new Dictionary<(int Day, ulong Home, ulong Away), (int? Competition, int Season, int Round, int? Matchday, int Stadium, string? RoundName)>();
-        foreach (var pr in fixtureResults.Distinct())
+        foreach (var address in fixtureResults.Distinct())
         {
             var b = new byte[96];
-            if (!m.TryRead(pr, b)) continue;
+            if (!m.TryRead(address, b)) continue;
             var home = BitConverter.ToUInt64(b, 8);
             var away = BitConverter.ToUInt64(b, 16);
             var key = Day(BitConverter.ToInt32(b, 32 + 8 + 36));
@@ -609,10 +609,10 @@ public static class Snapshot
 
         var seen = new HashSet<(int Day, ulong Home, ulong Away)>();
         var results = new List<RawResult>();
-        foreach (var add in scorelines.Distinct())
+        foreach (var address in scorelines.Distinct())
         {
             var b = new byte[72];
-            if (!m.TryRead(add, b)) continue;
+            if (!m.TryRead(address, b)) continue;
             var date = new SiDate(Day(BitConverter.ToInt32(b, 32)));
             if (!date.IsValid) continue;
             ulong home = BitConverter.ToUInt64(b, 40), away = BitConverter.ToUInt64(b, 48);

@@ -20,7 +20,7 @@ public static class WorldStats
         // row index -> FM id maps.
         var teamClub = full.Clubs.SelectMany(c => c.Teams.Select(t => (t.Index, c.Id)))
             .DistinctBy(t => t.Index).ToDictionary(t => t.Index, t => t.Id);
-        var compById = full.Competitions.DistinctBy(c => c.Index).ToDictionary(c => c.Index, c => c.Id);
+        var compOfIndex = full.Competitions.DistinctBy(c => c.Index).ToDictionary(c => c.Index, c => c.Id);
         var names = full.Players.DistinctBy(p => p.Id).ToDictionary(p => p.Id, p => p.Name);
         var today = ObdetixEditor.Core.Game.Model.Promises.Today(game);
         if (today == null || !today.Value.IsValid) return new();
@@ -43,22 +43,22 @@ public static class WorldStats
 
         // 1) the volume table: every season's play since history began. Only players with a
         //    history list are walked, and their records are read in file order.
-        ulong finder = game.Singleton("PLAYER_STATS_MANAGER");
-        if (finder != 0
-            && mem.TryRead<ulong>(finder + 32, out var index)
-            && mem.TryRead<ulong>(index, out var db)
-            && mem.TryRead<ulong>(db + 120, out var beg)
-            && mem.TryRead<ulong>(db + 128, out var end) && end > beg
+        ulong manager = game.Singleton("PLAYER_STATS_MANAGER");
+        if (manager != 0
+            && mem.TryRead<ulong>(manager + 32, out var container)
+            && mem.TryRead<ulong>(container, out var root)
+            && mem.TryRead<ulong>(root + 120, out var begin)
+            && mem.TryRead<ulong>(root + 128, out var end) && end > begin
             && File.Exists(PlayerSeasons.HistoryFile))
         {
             // Each player's history-list entry is 24 bytes: a begin pointer at +0 and an end
             // pointer at +8.
-            long players = (long)(end - beg) / 24;
+            long players = (long)(end - begin) / 24;
             var wanted = new List<(uint file, int player)>();
             foreach (var (idx, playerId) in full.PlayerLists)
             {
                 if (idx < 0 || idx >= players) continue;
-                ulong meta = beg + (ulong)idx * 24;
+                ulong meta = begin + (ulong)idx * 24;
                 if (!mem.TryRead<ulong>(meta, out var first)
                     || !mem.TryRead<ulong>(meta + 8, out var last)
                     || last <= first || last - first > 16384) continue;
@@ -77,34 +77,34 @@ public static class WorldStats
                 // Offsets are relative to the file body after the 8-byte header, so a valid offset
                 // is a multiple of RecordSize and the whole record must fit before the end of the
                 // stream.
-                if (file % RecordSize != 0 || 8 + file + RecordSize > fs.Length) continue;
-                fs.Position = 8 + file;
+                if (file % RecordSize != 0 || Header + file + RecordSize > fs.Length) continue;
+                fs.Position = Header + file;
                 fs.ReadExactly(rec);
                 if (rec[31] != 1) continue;
                 int team = BitConverter.ToInt32(rec, 1);
                 int year = BitConverter.ToUInt16(rec, 11);
-                if (team < 0 || year < 1900 || !compById.TryGetValue(BitConverter.ToUInt16(rec, 5), out int comp)) continue;
+                if (team < 0 || year < 1900 || !compOfIndex.TryGetValue(BitConverter.ToUInt16(rec, 5), out int comp)) continue;
                 int? club = teamClub.TryGetValue(team, out int cl) ? cl : null;
                 Put(player, comp, year, club, rec[26], rec[27], rec[28], BitConverter.ToUInt16(rec, 13), rec[29], BitConverter.ToUInt16(rec, 15));
             }
         }
 
         // 2) current season: the live stats block on each player object.
-        var compClub = full.Clubs.DistinctBy(c => c.Id).ToDictionary(c => c.Id, c => c.League);
+        var leagueOf = full.Clubs.DistinctBy(c => c.Id).ToDictionary(c => c.Id, c => c.League);
         var playerClub = full.Players.DistinctBy(p => p.Id).ToDictionary(p => p.Id, p => p.Club);
         var stats = new byte[32];
-        foreach (var (idx, obj) in full.PlayerObjects)
+        foreach (var (player, obj) in full.PlayerObjects)
         {
             if (!mem.TryRead<ulong>(obj + 264, out var stat) || stat == 0) continue;
-            if (!mem.TryRead(stat + 100, out int compRow)) continue;
+            if (!mem.TryRead(stat + 100, out int team)) continue;
             if (!mem.TryRead(stat + 32 + 8, out ulong sp) || sp == 0 || !mem.TryRead(sp, stats)) continue;
             // The team row from the stats block is used first; when it is not a known team, the
             // player's snapshot club takes its place.
-            int? club = teamClub.TryGetValue(compRow, out int cl) ? cl : playerClub.GetValueOrDefault(idx);
+            int? club = teamClub.TryGetValue(team, out int cl) ? cl : playerClub.GetValueOrDefault(player);
             // Players without a club, or whose club has no league, are skipped because a row needs
             // a competition.
-            if (club == null || compClub.GetValueOrDefault(club.Value) is not int comp) continue;
-            Put(idx, comp, current, club, stats[14], stats[15], stats[16], BitConverter.ToUInt16(stats, 8), stats[20], BitConverter.ToUInt16(stats, 10));
+            if (club == null || leagueOf.GetValueOrDefault(club.Value) is not int comp) continue;
+            Put(player, comp, current, club, stats[14], stats[15], stats[16], BitConverter.ToUInt16(stats, 8), stats[20], BitConverter.ToUInt16(stats, 10));
         }
 
         // 3) group by competition and season (careerTop for the headline competitions, top for the rest).
