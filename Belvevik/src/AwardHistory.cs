@@ -65,10 +65,10 @@ public static class AwardHistory
             // The last record runs to the end of the file.
             int end = index + 1 < starts.Count ? starts[index + 1] : blob.Length;
             int year = BitConverter.ToUInt16(blob, start);
-            int tournament = BitConverter.ToUInt16(blob, start + 2);
+            int award = BitConverter.ToUInt16(blob, start + 2);
             // A year outside 1850–2200 or an unknown award id means this offset is not a usable
             // record, so it is skipped.
-            if (year is < 1850 or > 2200 || !names.TryGetValue(tournament, out string? name))
+            if (year is < 1850 or > 2200 || !names.TryGetValue(award, out string? name))
             {
                 continue;
             }

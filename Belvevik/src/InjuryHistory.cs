@@ -30,12 +30,12 @@ public static class InjuryHistory
             .Select(a => (id: m.TryRead(a + 8, out int id) ? id : -1, name: SiString.ReadField(m, a, 24)))
             .Where(k => k.id >= 0).DistinctBy(k => k.id).ToDictionary(k => k.id, k => k.name);
         var data = ManagerCareer.ReadShared(File);
-        foreach (var (player, relId) in players)
+        foreach (var (index, player) in players)
         {
             // Player indices outside the memory list table are skipped.
-            if (player < 0 || player >= count) continue;
+            if (index < 0 || index >= count) continue;
             var list = new List<SnapshotInjury>();
-            foreach (var off in LeagueHistory.List(m, lists, player))
+            foreach (var off in LeagueHistory.List(m, lists, index))
             {
                 // List offsets are relative to the record area after the 8-byte file header.
                 int r = Header + (int)off;
@@ -44,21 +44,21 @@ public static class InjuryHistory
                 // The date is rebuilt from two little-endian halves at bytes 10 and 8; the mask
                 // clears bits 9 to 15 of the low half before validation.
                 var date = new SiDate((BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(r + 10)) << 16
-                    | BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(r + 8))) & unchecked((int)0xFFFF01FF));
+                    | BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(r + 8))) & ~0xFE00);
                 if (!date.IsValid) continue;
-                int k = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(r));
+                int kind = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(r));
                 // Byte 12 holds the duration in days; an injury kind absent from memory is shown
                 // as # and its id.
                 list.Add(new(date.ToDateTime().ToString("yyyy-MM-dd"), BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(r + 12)),
-                    kinds.GetValueOrDefault(k, $"#{k}")));
+                    kinds.GetValueOrDefault(kind, $"#{kind}")));
             }
             // Current injuries come from the live object and are flagged true; history entries
             // leave Current null.
-            if (objects.TryGetValue(relId, out var obj))
+            if (objects.TryGetValue(player, out var obj))
                 foreach (var j in Injuries.Read(game, obj))
                     if (j.Start.IsValid) list.Add(new(j.Start.ToDateTime().ToString("yyyy-MM-dd"), j.DaysTotal, j.Type.Name, true));
             // Sorting by the yyyy-MM-dd string gives date order.
-            if (list.Count > 0) byPlayer[relId] = list.OrderBy(i => i.Date).ToList();
+            if (list.Count > 0) byPlayer[player] = list.OrderBy(i => i.Date).ToList();
         }
         return byPlayer;
     }

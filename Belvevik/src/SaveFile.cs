@@ -41,9 +41,9 @@ public sealed class SaveFile
         // The last occurrence is taken, so a later trailer wins over earlier matches.
         var t = tail.AsSpan().LastIndexOf(Trailer);
         if (t < 0) throw new InvalidDataException("Verzeichnis des Spielstands nicht gefunden.");
-        // The offset is relative to t, hence t + zp below.
-        int zp = tail.AsSpan(t).IndexOf(Magic);
-        var raw = Unpack(tail.AsSpan(t + zp).ToArray());
+        // The offset is relative to t, hence t + frame below.
+        int frame = tail.AsSpan(t).IndexOf(Magic);
+        var raw = Unpack(tail.AsSpan(t + frame).ToArray());
         int p = 0;
         Name = Str(raw, ref p);
         int n = BitConverter.ToInt32(raw, p);
@@ -75,10 +75,10 @@ public sealed class SaveFile
         for (int i = 0; i < count; i++)
         {
             string id = Str(raw, ref p);
-            string comp = Str(raw, ref p);
+            string type = Str(raw, ref p);
             // The key joins prefix, id and type with no separator; a repeated key overwrites the
             // earlier entry.
-            _parts[prefix + id + comp] = (BitConverter.ToInt64(raw, p),
+            _parts[prefix + id + type] = (BitConverter.ToInt64(raw, p),
                 BitConverter.ToInt64(raw, p + 8), BitConverter.ToInt64(raw, p + 16));
             p += 40;
         }

@@ -1,5 +1,3 @@
-using ObdetixEditor.Core.Game;
-
 namespace Belvevik;
 
 /// <summary>Eine Saison eines Spielers: Verein, Team, Wettbewerb, Minuten, Spiele,

@@ -33,7 +33,7 @@ public static class TransferArchive
             // Fixed-byte checks reject header matches that occur by chance inside other data. Only
             // players present in the map are kept.
             if (data[position + 7] == 0 && data[position + 12] == 0
-                && data[position + 29] == 0x14 && BitConverter.ToInt32(data, position + 30) == unchecked((int)0xFFFFFFFF)
+                && data[position + 29] == 0x14 && BitConverter.ToInt32(data, position + 30) == -1
                 && (data[position + 34] == 0x02 && (data[position + 35] == 0x00 && (data[position + 36] & 0x40) != 0
                         || data[position + 35] == 0x03 && data[position + 36] == 0x40 && data[position + 38] == 0x00 && data[position + 40] == 0x00)
                     || data[position + 34] == 0x00 && data[position + 35] == 0x00 && data[position + 36] == 0x00 && data[position + 37] == 0x10)
@@ -67,7 +67,7 @@ public static class TransferArchive
         for (int position = data.AsSpan().IndexOf(header); position >= 0 && position + 90 <= data.Length;)
         {
             if (data[position + 7] == 0 && data[position + 12] == 0
-                && data[position + 29] == 0x14 && BitConverter.ToInt32(data, position + 30) == unchecked((int)0xFFFFFFFF)
+                && data[position + 29] == 0x14 && BitConverter.ToInt32(data, position + 30) == -1
                 && players.TryGetValue(BitConverter.ToInt32(data, position + 3), out var player))
             {
                 // An invalid date is kept and shown as "?" instead of being dropped.

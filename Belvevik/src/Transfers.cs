@@ -44,7 +44,7 @@ public static class Transfers
                 (result.TryGetValue(player, out var list) ? list : result[player] = []).Add(
                     new(date.ToDateTime().ToString("yyyy-MM-dd"), Club(BitConverter.ToInt32(buffer, offset + 14)),
                         Club(BitConverter.ToInt32(buffer, offset + 3)),
-                        BitConverter.ToUInt32(buffer, offset + 26) is var f ? (long)(f == uint.MaxValue ? ulong.MaxValue : f) : 0,
+                        BitConverter.ToUInt32(buffer, offset + 26) is var fee && fee != uint.MaxValue ? fee : -1L,
                         kind == 0x41));
             }
             // Rewinds over a partial record so the next read starts on a record boundary.

@@ -16,7 +16,6 @@ public sealed partial class LocalServer : IDisposable
     /// </summary>
     private readonly HttpListener _listener;
     public int Port { get; }
-    private string _folder = "";
 
     public LocalServer()
     {
@@ -49,7 +48,7 @@ public sealed partial class LocalServer : IDisposable
     }
 
     /// <summary>Der Daten-Ordner, von dem die Ansicht liest.</summary>
-    public string Folder { get => _folder; set => _folder = value; }
+    public string Folder { get; set; } = "";
 
     public string Url => $"http://localhost:{Port}/";
 
