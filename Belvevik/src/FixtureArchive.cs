@@ -117,7 +117,8 @@ public static class FixtureArchive
         }
         foreach (var g in named.GroupBy(x => (x.Team, x.F.Season, x.Competition)))
         {
-            // The history rounds of the group's competition, in id order, are matched to the group's stage keys in order.
+            // The history rounds of the group's competition, in id order, are matched to the
+            // group's stage keys in order.
             var names = teamHits.GetValueOrDefault(g.Key.Team, []).Where(r => InSeason(r, g.First().F) && compOf(r.Round) == g.Key.Competition)
                 .Select(r => r.Round).Distinct().Order().ToList();
             var keys = g.Select(x => StageKey(x.F)).Distinct().Order().ToList();
